@@ -15,6 +15,119 @@ using Random = UnityEngine.Random;
 
 namespace JellyMod
 {
+    [BepInPlugin(GUID, "JellyMod", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        internal const string GUID = "JellyMod";
+
+        internal enum HintMode { OncePerCampaign, Always, Never }
+
+        internal static ManualLogSource Log;
+
+        internal static ConfigEntry<float> SpeedJelly;
+        internal static ConfigEntry<int> DamageJelly;
+        internal static ConfigEntry<bool> JammyEnabled;
+        internal static ConfigEntry<int> JammySplitCount;
+        internal static ConfigEntry<float> SpeedJammy;
+        internal static ConfigEntry<int> DamageJammy;
+        internal static ConfigEntry<float> MiniSize;
+        internal static ConfigEntry<float> MiniMass;
+        internal static ConfigEntry<int> MiniGrabUpgrades;
+        internal static ConfigEntry<float> MiniCartEscapeSpeed;
+        internal static ConfigEntry<float> SpeedMiniJammy;
+        internal static ConfigEntry<int> DamageMiniJammy;
+        internal static ConfigEntry<float> PounceWindupSeconds;
+        internal static ConfigEntry<float> PatrolZoneStay;
+        internal static ConfigEntry<float> PatrolLootPull;
+        internal static ConfigEntry<int> PatrolItemsPerZone;
+        internal static ConfigEntry<float> PatrolItemCooldown;
+        internal static ConfigEntry<float> ExtractionStickySpeed;
+        internal static ConfigEntry<float> ExtractionStickyArea;
+        internal static ConfigEntry<bool> AbsorbHeads;
+        internal static ConfigEntry<float> PitItemGrace;
+        internal static ConfigEntry<bool> RescueGrabHelps;
+        internal static ConfigEntry<HintMode> EscapeHintMode;
+        internal static ConfigEntry<float> InsideTintJelly;
+        internal static ConfigEntry<float> InsideTintJammy;
+        internal static ConfigEntry<float> InsideVoiceCutoff;
+        internal static ConfigEntry<float> InsideVoiceVolume;
+        internal static ConfigEntry<float> AudioHopVolume;
+        internal static ConfigEntry<float> AnimSquashStretch;
+        internal static ConfigEntry<float> AnimHopHeight;
+        internal static ConfigEntry<float> AnimWiggle;
+        internal static ConfigEntry<bool> MeldEnabled;
+        internal static ConfigEntry<float> MeldMaxDistance;
+        internal static ConfigEntry<float> MeldFullDistance;
+        internal static ConfigEntry<int> MeldFullCubes;
+        internal static ConfigEntry<int> CrowdCubes;
+        internal static ConfigEntry<float> MeldWobble;
+        internal static ConfigEntry<float> LookHaze;
+        internal static ConfigEntry<bool> PerfLog;
+        internal static ConfigEntry<bool> GrabLog;
+
+        private void Awake()
+        {
+            Log = Logger;
+
+            SpeedJelly = Config.Bind("Jelly", "Speed", 1f, "Movement speed multiplier for the Jelly (0.1 to 3).");
+            DamageJelly = Config.Bind("Jelly", "Damage", 2, "Damage the Jelly deals to a swallowed player every damage interval (0 to 100; 0 turns digestion off).");
+
+            JammyEnabled = Config.Bind("Jammy", "Enabled", true, "Lets the Jammy spawn in levels you host. Off, it is kept out of the enemy pick.");
+            JammySplitCount = Config.Bind("Jammy", "SplitCount", 2, "How many Mini-Jammys a Jammy splits into when it dies (0 to 6; 0 = no split).");
+            SpeedJammy = Config.Bind("Jammy", "Speed", 1f, "Movement speed multiplier for the Jammy (0.1 to 3).");
+            DamageJammy = Config.Bind("Jammy", "Damage", 4, "Damage the Jammy deals to a swallowed player every damage interval (0 to 100; 0 turns digestion off).");
+
+            MiniSize = Config.Bind("MiniJammy", "Size", 0.4f, "Size of the Mini-Jammy relative to the Jelly (0.3 to 1), read when the prefab is built.");
+            MiniMass = Config.Bind("MiniJammy", "Mass", 1.5f, "Mass of the Mini-Jammy's body (0.2 to 10). In a room the host's value is used.");
+            MiniGrabUpgrades = Config.Bind("MiniJammy", "GrabUpgrades", 2, "Strength upgrades a player needs to hold a Mini-Jammy (0 to 50).");
+            MiniCartEscapeSpeed = Config.Bind("MiniJammy", "CartEscapeSpeed", 1.8f, "Speed multiplier of a Mini-Jammy fleeing from a cart (0.5 to 4).");
+            SpeedMiniJammy = Config.Bind("MiniJammy", "Speed", 1f, "Movement speed multiplier for the Mini-Jammy (0.1 to 3).");
+            DamageMiniJammy = Config.Bind("MiniJammy", "Damage", 2, "Damage the Mini-Jammy deals to a swallowed player every damage interval (0 to 100; 0 turns digestion off).");
+
+            PounceWindupSeconds = Config.Bind("Pounce", "WindupSeconds", 0.4f, "Wind-up before a pounce, in seconds (0 to 1). In a room the host's value is used.");
+
+            PatrolZoneStay = Config.Bind("Patrol", "ZoneStay", 40f, "Once at a loot zone, patrol around it this long before picking the next (seconds).");
+            PatrolLootPull = Config.Bind("Patrol", "LootPull", 1f, "How strongly loot draws the loot patrol (0 = not at all).");
+            PatrolItemsPerZone = Config.Bind("Patrol", "ItemsPerZone", 1, "Items a cube takes from an area before its loot cooldown (at least 1).");
+            PatrolItemCooldown = Config.Bind("Patrol", "ItemCooldown", 45f, "After taking its share, a cube ignores loose loot and wanders away for this long (seconds).");
+
+            ExtractionStickySpeed = Config.Bind("Extraction", "StickySpeed", 0.1f, "Speed multiplier while a cube is on a switched-on extraction pad (0 to 1).");
+            ExtractionStickyArea = Config.Bind("Extraction", "StickyArea", 0.6f, "Part of the extraction pad, around its middle, that is sticky (0.1 to 1).");
+
+            AbsorbHeads = Config.Bind("Items", "AbsorbHeads", true, "Cubes absorb a dead player's head; friends have to get it out to revive them.");
+            PitItemGrace = Config.Bind("Items", "PitItemGrace", 5f, "Seconds items dropped by a cube killed in a pit can't break (0 to 30; 0 = off).");
+
+            RescueGrabHelps = Config.Bind("Players", "RescueGrabHelps", true, "Teammates grabbing a cube fill the escape meter of the players inside.");
+            EscapeHintMode = Config.Bind("Players", "EscapeHint", HintMode.OncePerCampaign, "When to show the escape hint: OncePerCampaign, Always or Never.");
+
+            InsideTintJelly = Config.Bind("Inside", "TintJelly", 0.2f, "Alpha of the screen tint while inside a Jelly (0 = off).");
+            InsideTintJammy = Config.Bind("Inside", "TintJammy", 0.07f, "Alpha of the screen tint while inside a Jammy or Mini-Jammy (0 = off).");
+            InsideVoiceCutoff = Config.Bind("Inside", "VoiceCutoff", 725f, "Low-pass cutoff (Hz) of the voice of a player inside a cube (0 = no muffling).");
+            InsideVoiceVolume = Config.Bind("Inside", "VoiceVolume", 0.8f, "Volume cap of the voice of a player inside a cube, as a fraction of its own volume.");
+
+            AudioHopVolume = Config.Bind("Audio", "HopVolume", 3f, "Volume of the hop and pop sounds (0 to 4; 0 = silent).");
+
+            AnimSquashStretch = Config.Bind("Animation", "SquashStretch", 0.8f, "Amount of squash and stretch (0 = none).");
+            AnimHopHeight = Config.Bind("Animation", "HopHeight", 0.8f, "Height of the hop (0 = none).");
+            AnimWiggle = Config.Bind("Animation", "Wiggle", 0.8f, "Amount of wiggle and corner lag (0 = none).");
+
+            MeldEnabled = Config.Bind("Meld", "Enabled", true, "Dents the cube's mesh against its surroundings.");
+            MeldMaxDistance = Config.Bind("Meld", "MaxDistance", 30f, "Beyond this distance from the camera the plain mesh is drawn (metres, at least 1).");
+            MeldFullDistance = Config.Bind("Meld", "FullDistance", 12f, "Within this distance from the camera a cube gets the full meld (metres).");
+            MeldFullCubes = Config.Bind("Meld", "FullCubes", 3, "How many of the nearest cubes get the full meld.");
+            CrowdCubes = Config.Bind("Meld", "CrowdCubes", 4, "More live cubes than this: fewer get the full rate and reduced ones update less often (at least 1).");
+            MeldWobble = Config.Bind("Meld", "Wobble", 1f, "Wobble of the meld mesh (0 = none).");
+            LookHaze = Config.Bind("Meld", "Haze", 0.2f, "Alpha of the hazy outer layer (0 to 1).");
+
+            PerfLog = Config.Bind("Performance", "Log Perf", false, "Every five seconds, log how many cubes are in each meld mode and what the mod's work costs per frame.");
+
+            GrabLog = Config.Bind("Debug", "GrabLog", false, "Log what a grab aimed at a cube hit, and the grab state.");
+
+            JellyVariants.Init();
+            new Harmony(GUID).PatchAll();
+        }
+    }
+
     [HarmonyPatch(typeof(PlayerDeathHead), "Revive")]
     internal static class JellyCorpseGuard
     {

@@ -1,0 +1,18 @@
+// Stand-in for UnityEngine.Color (Unity engine maths), written from the plug-in's calls.
+
+namespace UnityEngine
+{
+    /// <summary>An RGBA colour, components 0..1.</summary>
+    public struct Color
+    {
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+    }
+}

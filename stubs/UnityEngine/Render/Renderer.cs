@@ -1,0 +1,162 @@
+// Stand-in for UnityEngine.Renderer and MeshRenderer (Unity engine rendering): materials, draw settings, world bounds and visibility, nothing drawn; written from the plug-in's calls.
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        [SerializeField] private bool _enabled = true;
+        [SerializeField] private Material[] _materials = new Material[0];
+        [SerializeField] private bool _forceRenderingOff;
+        [SerializeField] private ShadowCastingMode _shadowCastingMode = ShadowCastingMode.On;
+        [SerializeField] private bool _receiveShadows = true;
+        [SerializeField] private LightProbeUsage _lightProbeUsage = LightProbeUsage.BlendProbes;
+        [SerializeField] private ReflectionProbeUsage _reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
+        // Which slots hold this renderer's own copy (made by `material`/`materials`); a copied renderer starts fresh.
+        private Material[] _instances;
+
+        public bool enabled
+        {
+            get { return _enabled; }
+            set { _enabled = value; }
+        }
+
+        /// <summary>Skips drawing while true, without disabling the renderer.</summary>
+        public bool forceRenderingOff
+        {
+            get { return _forceRenderingOff; }
+            set { _forceRenderingOff = value; }
+        }
+
+        public ShadowCastingMode shadowCastingMode
+        {
+            get { return _shadowCastingMode; }
+            set { _shadowCastingMode = value; }
+        }
+
+        public bool receiveShadows
+        {
+            get { return _receiveShadows; }
+            set { _receiveShadows = value; }
+        }
+
+        public LightProbeUsage lightProbeUsage
+        {
+            get { return _lightProbeUsage; }
+            set { _lightProbeUsage = value; }
+        }
+
+        public ReflectionProbeUsage reflectionProbeUsage
+        {
+            get { return _reflectionProbeUsage; }
+            set { _reflectionProbeUsage = value; }
+        }
+
+        /// <summary>A copy of the material slots; assign the array back to change them.</summary>
+        public Material[] sharedMaterials
+        {
+            get { return (Material[])_materials.Clone(); }
+            set
+            {
+                _materials = value == null ? new Material[0] : (Material[])value.Clone();
+                _instances = null;
+            }
+        }
+
+        /// <summary>The first slot's material (null without slots); setting it fills the first slot.</summary>
+        public Material sharedMaterial
+        {
+            get { return _materials.Length > 0 ? _materials[0] : null; }
+            set
+            {
+                if (_materials.Length == 0) _materials = new Material[1];
+                _materials[0] = value;
+                if (_instances != null && _instances.Length > 0) _instances[0] = null;
+            }
+        }
+
+        /// <summary>This renderer's own copy of the first material, made on first access.</summary>
+        public Material material
+        {
+            get { return _materials.Length > 0 ? Instance(0) : null; }
+            set { sharedMaterial = value; }
+        }
+
+        /// <summary>This renderer's own copies of all its materials, made on first access.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                for (int i = 0; i < _materials.Length; i++) Instance(i);
+                return (Material[])_materials.Clone();
+            }
+            set { sharedMaterials = value; }
+        }
+
+        private Material Instance(int slot)
+        {
+            if (_instances == null || _instances.Length != _materials.Length)
+            {
+                Material[] grown = new Material[_materials.Length];
+                if (_instances != null) System.Array.Copy(_instances, grown, System.Math.Min(_instances.Length, grown.Length));
+                _instances = grown;
+            }
+            Material shared = _materials[slot];
+            if (shared == null) return null;
+            if (!ReferenceEquals(_instances[slot], shared))
+            {
+                Material copy = new Material(shared) { name = shared.name + " (Instance)" };
+                _materials[slot] = copy;
+                _instances[slot] = copy;
+            }
+            return _materials[slot];
+        }
+
+        /// <summary>The world-space box around what this renderer draws.</summary>
+        public Bounds bounds => WorldBounds();
+
+        /// <summary>True while it is drawn and some enabled camera's view contains its bounds.</summary>
+        public bool isVisible =>
+            !destroyed && _enabled && !_forceRenderingOff && gameObject.activeInHierarchy && HasGeometry() && Camera.AnySees(WorldBounds());
+
+        internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
+
+        internal virtual bool HasGeometry() => false;
+
+        /// <summary>The axis-aligned world box around a local box's eight corners.</summary>
+        internal static Bounds TransformBounds(Bounds local, Matrix4x4 localToWorld)
+        {
+            Vector3 min = local.min, max = local.max;
+            Bounds world = new Bounds(localToWorld.MultiplyPoint3x4(min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+            {
+                Vector3 corner = new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z);
+                world.Encapsulate(localToWorld.MultiplyPoint3x4(corner));
+            }
+            return world;
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        private Mesh FilterMesh()
+        {
+            MeshFilter filter = GetComponent<MeshFilter>();
+            return filter != null ? filter.sharedMesh : null;
+        }
+
+        /// <summary>The MeshFilter's mesh bounds through this transform.</summary>
+        internal override Bounds WorldBounds()
+        {
+            Mesh mesh = FilterMesh();
+            if (mesh == null) return base.WorldBounds();
+            return TransformBounds(mesh.bounds, transform.localToWorldMatrix);
+        }
+
+        internal override bool HasGeometry()
+        {
+            Mesh mesh = FilterMesh();
+            return mesh != null && mesh.vertexCount > 0;
+        }
+    }
+}

@@ -249,6 +249,10 @@ public class EnemyNavMeshAgent : MonoBehaviour
         if (_disableTimer > 0f)
         {
             _disableTimer -= dt;
+            // While disabled the agent goes where the body goes, so it carries on from there.
+            Enemy enemy = GetComponent<Enemy>();
+            if (enemy != null && enemy.Rigidbody != null && NavMesh.SamplePosition(enemy.Rigidbody.rb.position, out NavMeshHit hit, 2f, -1))
+                transform.position = hit.position;
             if (_disableTimer <= 0f) Agent.enabled = true;
         }
         if (_stopTimer > 0f)

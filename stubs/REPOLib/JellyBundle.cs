@@ -94,7 +94,8 @@ namespace REPOLib
             enemyBody.physGrabObject = body.AddComponent<PhysGrabObject>();
             enemyBody.physGrabObject.rb = enemyBody.rb;
             enemyBody.physGrabObject.boundingBox = new Vector3(Width, Height, Width);
-            BoxCollider core = body.AddComponent<BoxCollider>();
+            // The core collider sits on its own child: the animation pulls body colliders toward the body's middle line.
+            BoxCollider core = Child("Core", body.transform, Vector3.zero, "PhysGrabObject").AddComponent<BoxCollider>();
             core.size = new Vector3(Width, Height, Width);
 
             GameObject hopRoot = Child("Mesh", body.transform, new Vector3(0f, -Height / 2f, 0f));

@@ -270,6 +270,27 @@ public class PhysGrabCart : MonoBehaviour
 {
     /// <summary>The cart's bed: a box by its position, rotation and scale.</summary>
     public Transform inCart;
+
+    /// <summary>Its walls: a loose body lying in the bed doesn't slide out sideways; one thrown upward goes over them.</summary>
+    private void FixedUpdate()
+    {
+        if (inCart == null) return;
+        Vector3 half = inCart.localScale / 2f;
+        Quaternion toBed = Quaternion.Inverse(inCart.rotation);
+        HashSet<Rigidbody> done = new HashSet<Rigidbody>();
+        foreach (Collider hit in Physics.OverlapBox(inCart.position, half, inCart.rotation, ~0, QueryTriggerInteraction.Ignore))
+        {
+            Rigidbody body = hit.attachedRigidbody;
+            if (body == null || body.isKinematic || body.linearVelocity.y > 1f || !done.Add(body)) continue;
+            Vector3 now = toBed * (body.worldCenterOfMass - inCart.position);
+            if (Mathf.Abs(now.x) > half.x || Mathf.Abs(now.z) > half.z || now.y > half.y) continue;
+            Vector3 velocity = toBed * body.linearVelocity;
+            Vector3 next = now + velocity * Time.fixedDeltaTime;
+            if (Mathf.Abs(next.x) > half.x) velocity.x = 0f;
+            if (Mathf.Abs(next.z) > half.z) velocity.z = 0f;
+            body.linearVelocity = inCart.rotation * velocity;
+        }
+    }
 }
 
 /// <summary>Hurts enemies whose colliders are inside it; a death pit also destroys loose items.</summary>

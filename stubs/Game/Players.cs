@@ -245,10 +245,10 @@ public class PhysGrabber : MonoBehaviour
     {
         if (_grabDisabled > 0f) _grabDisabled -= Time.deltaTime;
         if (grabbed && (grabbedPhysGrabObject == null || grabbedPhysGrabObject.GrabDisabled)) ReleaseObject(-1, 0.1f);
-        if (isLocal) RayCheck(false);
+        if (isLocal) RayCheck(SemiFunc.InputDown(InputKey.Grab));
     }
 
-    /// <summary>The ray from the camera; with _grab it grabs the PhysGrabObject it hits within range.</summary>
+    /// <summary>The ray from the camera; with _grab (a Grab press) it grabs the PhysGrabObject it hits within range.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RayCheck(bool _grab)
     {

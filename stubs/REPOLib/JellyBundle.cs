@@ -15,6 +15,7 @@ namespace REPOLib
     {
         private const float Width = 1.8f;
         private const float Height = 2f;
+        private const float BodyWidth = 1.2f;
         private static GameObject _prefab;
 
         /// <summary>Builds the prefab (kept inactive, as a prefab is) and registers it with its setup, once per process.</summary>
@@ -95,8 +96,9 @@ namespace REPOLib
             enemyBody.physGrabObject.rb = enemyBody.rb;
             enemyBody.physGrabObject.boundingBox = new Vector3(Width, Height, Width);
             // The core collider sits on its own child: the animation pulls body colliders toward the body's middle line.
+            // As an enemy's body is, it is narrower than the visual cube.
             BoxCollider core = Child("Core", body.transform, Vector3.zero, "PhysGrabObject").AddComponent<BoxCollider>();
-            core.size = new Vector3(Width, Height, Width);
+            core.size = new Vector3(BodyWidth, Height, BodyWidth);
 
             GameObject hopRoot = Child("Mesh", body.transform, new Vector3(0f, -Height / 2f, 0f));
             GameObject jelly = Child("Jelly", hopRoot.transform, Vector3.zero);

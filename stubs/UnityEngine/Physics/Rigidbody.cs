@@ -8,7 +8,7 @@ namespace UnityEngine
     /// <summary>
     /// A physics body. Each fixed step a live non-kinematic body gets gravity and damping, moves by its
     /// velocity, and then rests on the highest static or kinematic surface under it (a step up to 0.3 m
-    /// is climbed). There are no body-on-body or wall collisions.
+    /// is climbed), stopping at the face of a wall it moves into. There are no body-on-body collisions.
     /// </summary>
     public class Rigidbody : Component
     {
@@ -110,7 +110,9 @@ namespace UnityEngine
                     supports = Collider.LiveShapes(Physics.AllLayers, QueryTriggerInteraction.Ignore);
                     supports.RemoveAll(s => s.Key.attachedRigidbody is Rigidbody r && !r._isKinematic);
                 }
+                Vector3 from = body.transform.position;
                 body.Integrate(dt);
+                body.StopAtWalls(supports, body.transform.position - from);
                 body.RestOnFloor(supports, dt);
             }
         }
@@ -124,6 +126,34 @@ namespace UnityEngine
             t.position += _linearVelocity * dt;
             float spin = _angularVelocity.magnitude;
             if (spin > 1e-6f) t.rotation = Normalized(Quaternion.AngleAxis(spin * dt * Mathf.Rad2Deg, _angularVelocity) * t.rotation);
+        }
+
+        /// <summary>
+        /// Stops the body at the face of each wall it moved into sideways this step: a static or kinematic solid rising more
+        /// than a step above the body's bottom (players are bodies, not walls). A wall it already overlapped doesn't hold it.
+        /// </summary>
+        private void StopAtWalls(List<KeyValuePair<Collider, Bounds>> supports, Vector3 moved)
+        {
+            List<Collider> own = SolidColliders();
+            if (!Union(own, out Bounds body)) return;
+            int player = LayerMask.NameToLayer("Player");
+            foreach (KeyValuePair<Collider, Bounds> wall in supports)
+            {
+                Bounds s = wall.Value;
+                if (s.max.y <= body.min.y + StepHeight || s.min.y >= body.max.y || wall.Key.gameObject.layer == player) continue;
+                bool inX = body.min.x < s.max.x && body.max.x > s.min.x, inZ = body.min.z < s.max.z && body.max.z > s.min.z;
+                // Touching a face (within a millimetre) before the move isn't overlapping it.
+                bool wasX = body.min.x - moved.x < s.max.x - 1e-3f && body.max.x - moved.x > s.min.x + 1e-3f;
+                bool wasZ = body.min.z - moved.z < s.max.z - 1e-3f && body.max.z - moved.z > s.min.z + 1e-3f;
+                if (!inX || !inZ || (wasX && wasZ) || ReferenceEquals(wall.Key.attachedRigidbody, this) || Ignores(own, wall.Key)) continue;
+                float px = moved.x > 0f ? s.min.x - body.max.x : s.max.x - body.min.x;
+                float pz = moved.z > 0f ? s.min.z - body.max.z : s.max.z - body.min.z;
+                Vector3 push = !wasX && (wasZ || Mathf.Abs(px) <= Mathf.Abs(pz)) ? new Vector3(px, 0f, 0f) : new Vector3(0f, 0f, pz);
+                transform.position += push;
+                body.center += push;
+                if (push.x != 0f) _linearVelocity.x = 0f;
+                else _linearVelocity.z = 0f;
+            }
         }
 
         /// <summary>Lifts the body onto the highest surface under it that is no higher than a step above its bottom.</summary>

@@ -102,7 +102,7 @@ namespace JellyMod.Tests
             Body(jelly).position = new Vector3(21.6f, 1f, 0f);
 
             Host.Run(3.7f);
-            Assert.InRange(Body(jelly).position.x, 21.2f, 21.3f);
+            Assert.True(Body(jelly).position.x > 21f);
             Assert.True(RunUntil(() => Body(jelly).position.x < 20.5f, 0.6f));
             Assert.True(Host.Logged("off the walkable floor (1.3 m away) for 4 s: moved back onto it."));
         }

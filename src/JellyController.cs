@@ -2111,7 +2111,7 @@ public class JellyController : MonoBehaviour
             }
         }
         if (spewerCheck)
-            _spewerCheckTimer = SpewerCheckInterval;
+            _spewerCheckTimer += SpewerCheckInterval;
     }
 
     private void Digest(PlayerAvatar player, int damage)

@@ -1,5 +1,6 @@
 // The host's part, as the game does it: loads the plug-in as BepInEx would, loads the bundles, makes a level with the local
-// player, spawns a Jelly and a Jammy near it and plays a few seconds; once swallowed, the player mashes Jump.
+// player, spawns a Jelly and a Jammy near it and plays a few seconds; once swallowed, the player mashes Jump. Seeded, so a
+// run replays the same way.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -8,6 +9,7 @@ using REPOLib;
 using REPOLib.Modules;
 using UnityEngine;
 
+UnityEngine.Random.InitState(1);
 Chainloader.LoadPlugins(Assembly.Load("JellyMod"));
 BundleLoader.LoadAllBundles();
 LevelGenerator.Generate();

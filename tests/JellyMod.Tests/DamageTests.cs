@@ -27,8 +27,7 @@ namespace JellyMod.Tests
         /// <summary>A fresh level, the local player far away, a cube of that setup at At past its spawn state.</summary>
         private static EnemyHealth Spawn(int seed, string setup = "Enemy - Jelly")
         {
-            Random.InitState(seed);
-            Host.Level().transform.position = new Vector3(-18f, 0f, -18f);
+            Host.Level(seed).transform.position = new Vector3(-18f, 0f, -18f);
             JellyController jelly = Host.Spawn(setup, At);
             Host.Run(1.2f);
             _jiggles = 0;
@@ -127,8 +126,7 @@ namespace JellyMod.Tests
         [Fact]
         public void SpewerAcidInsideHurtsEveryTenthSecondAndAFullStreamKills()
         {
-            Random.InitState(74);
-            PlayerAvatar player = Host.Level();
+            PlayerAvatar player = Host.Level(74);
             JellyController jelly = Host.Spawn("Enemy - Jelly", new Vector3(0f, 0f, 3f));
             EnemyHealth health = jelly.GetComponent<EnemyHealth>();
             for (int i = 0; i < 300 && jelly.AbsorbedCount == 0; i++) StandInEngine.Frame();

@@ -34,10 +34,11 @@ namespace JellyMod.Tests
             BundleLoader.LoadAllBundles();
         }
 
-        /// <summary>A new level, offline, with the local player standing at the origin.</summary>
-        internal static PlayerAvatar Level()
+        /// <summary>A new level, offline, with the local player standing at the origin; randomness starts from the seed.</summary>
+        internal static PlayerAvatar Level(int seed = 0)
         {
             Start();
+            Random.InitState(seed);
             PhotonNetwork.GoOffline();
             LevelGenerator.Generate();
             Log.Clear();

@@ -30,9 +30,9 @@ namespace JellyMod.Tests
 
         private static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
 
-        private static JellyController SpawnUnseen(Vector3 at)
+        private static JellyController SpawnUnseen(Vector3 at, int seed = 0)
         {
-            Host.Level().transform.position = new Vector3(-18f, 0f, -18f);
+            Host.Level(seed).transform.position = new Vector3(-18f, 0f, -18f);
             return Host.Spawn("Enemy - Jelly", at);
         }
 
@@ -58,8 +58,7 @@ namespace JellyMod.Tests
         [Fact]
         public void IdleJellyRoamsToItsLootZoneAndHeadsForANearItem()
         {
-            UnityEngine.Random.InitState(3);
-            JellyController jelly = SpawnUnseen(new Vector3(0f, 0f, -12f));
+            JellyController jelly = SpawnUnseen(new Vector3(0f, 0f, -12f), 3);
             jelly.logStateChanges = true;
             Vector3 loot = new Vector3(13f, 0f, -12f);
             foreach (Vector3 offset in new[] { Vector3.zero, Vector3.right, Vector3.forward })
@@ -91,9 +90,8 @@ namespace JellyMod.Tests
             Plugin.PatrolItemCooldown.Value = 0f;
             try
             {
-                UnityEngine.Random.InitState(7);
                 Vector3 here = new Vector3(-12f, 0f, 12f), there = new Vector3(12f, 0f, -12f);
-                JellyController jelly = SpawnUnseen(here);
+                JellyController jelly = SpawnUnseen(here, 7);
                 jelly.logStateChanges = true;
                 // Loot it can't take, as much around here as over there (too wide to swallow, so it doesn't go for it).
                 foreach (Vector3 spot in new[] { here, there })
@@ -121,8 +119,7 @@ namespace JellyMod.Tests
         [Fact]
         public void ANoiseSendsARoamingJellyThere()
         {
-            UnityEngine.Random.InitState(1);
-            JellyController jelly = SpawnUnseen(Vector3.zero);
+            JellyController jelly = SpawnUnseen(Vector3.zero, 1);
             Watch(jelly, 7f, () => jelly.currentState == State.Roam);
             Watch(jelly, 0.5f);
             Vector3 noise = new Vector3(8f, 0f, 8f);
@@ -194,8 +191,7 @@ namespace JellyMod.Tests
         [Fact]
         public void StunEndsInChaseOrIdleAndLeavingWaitsWhileHoldingAPlayer()
         {
-            UnityEngine.Random.InitState(1);
-            JellyController jelly = SpawnUnseen(Vector3.zero);
+            JellyController jelly = SpawnUnseen(Vector3.zero, 1);
             Watch(jelly, 7f, () => jelly.currentState == State.Roam);
             Enemy(jelly).stunTimer = 1f;
             Assert.Equal(new[] { State.Stun, State.Idle }, Watch(jelly, 1.2f).Select(s => s.state));

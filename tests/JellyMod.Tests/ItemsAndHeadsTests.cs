@@ -30,8 +30,7 @@ namespace JellyMod.Tests
         /// <summary>A fresh level, the local player far away, a Jelly at At past its spawn state; share = [Patrol] ItemsPerZone.</summary>
         private static JellyController Jelly(int seed, int share = 10)
         {
-            Random.InitState(seed);
-            Host.Level().transform.position = new Vector3(-18f, 0f, -18f);
+            Host.Level(seed).transform.position = new Vector3(-18f, 0f, -18f);
             Plugin.PatrolItemsPerZone.Value = share;
             JellyController jelly = Host.Spawn("Enemy - Jelly", At);
             Host.Run(1.2f);

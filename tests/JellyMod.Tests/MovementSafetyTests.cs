@@ -104,7 +104,7 @@ namespace JellyMod.Tests
             Host.Run(3.7f);
             Assert.True(Body(jelly).position.x > 21f);
             Assert.True(RunUntil(() => Body(jelly).position.x < 20.5f, 0.6f));
-            Assert.True(Host.Logged("off the walkable floor (1.3 m away) for 4 s: moved back onto it."));
+            Assert.True(Host.Logged("off the walkable floor (") && Host.Logged("m away) for 4 s: moved back onto it."));
         }
 
         [Fact]

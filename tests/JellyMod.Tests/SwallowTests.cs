@@ -176,7 +176,8 @@ namespace JellyMod.Tests
             PlayerAvatar mate = LevelGenerator.AddPlayer("Mate", cube + new Vector3(0f, -cube.y, 2.5f), false);
             Transform eye = mate.localCamera.transform;
             eye.rotation = Quaternion.LookRotation(cube - eye.position);
-            mate.physGrabber.grabStrength = 3f;
+            // Strong enough to hold the cube (stunned), so it doesn't pounce on the teammate meanwhile.
+            mate.physGrabber.grabStrength = 6f;
             mate.physGrabber.RayCheck(true);
             Assert.Same(jelly.GetComponent<Enemy>().Rigidbody.physGrabObject, mate.physGrabber.grabbedPhysGrabObject);
 

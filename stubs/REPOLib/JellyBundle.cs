@@ -16,6 +16,8 @@ namespace REPOLib
         private const float Width = 1.8f;
         private const float Height = 2f;
         private const float BodyWidth = 1.2f;
+        /// <summary>The body's origin, above the floor it stands on (the cube's middle is at Height / 2).</summary>
+        private const float BodyHeight = 0.5f;
         private static GameObject _prefab;
 
         /// <summary>Builds the prefab (kept inactive, as a prefab is) and registers it with its setup, once per process.</summary>
@@ -79,9 +81,9 @@ namespace REPOLib
             enemy.HasJump = true;
             enemy.Grounded = controller.AddComponent<EnemyGrounded>();
             enemy.HasGrounded = true;
-            Transform follow = Child("Follow Target", controller.transform, new Vector3(0f, Height / 2f, 0f)).transform;
+            Transform follow = Child("Follow Target", controller.transform, new Vector3(0f, BodyHeight, 0f)).transform;
 
-            GameObject body = Child("Rigidbody", enable.transform, new Vector3(0f, Height / 2f, 0f), "PhysGrabObject");
+            GameObject body = Child("Rigidbody", enable.transform, new Vector3(0f, BodyHeight, 0f), "PhysGrabObject");
             EnemyRigidbody enemyBody = body.AddComponent<EnemyRigidbody>();
             enemy.Rigidbody = enemyBody;
             enemy.Grounded.enemyRigidbody = enemyBody;
@@ -97,10 +99,10 @@ namespace REPOLib
             enemyBody.physGrabObject.boundingBox = new Vector3(Width, Height, Width);
             // The core collider sits on its own child: the animation pulls body colliders toward the body's middle line.
             // As an enemy's body is, it is narrower than the visual cube.
-            BoxCollider core = Child("Core", body.transform, Vector3.zero, "PhysGrabObject").AddComponent<BoxCollider>();
+            BoxCollider core = Child("Core", body.transform, new Vector3(0f, Height / 2f - BodyHeight, 0f), "PhysGrabObject").AddComponent<BoxCollider>();
             core.size = new Vector3(BodyWidth, Height, BodyWidth);
 
-            GameObject hopRoot = Child("Mesh", body.transform, new Vector3(0f, -Height / 2f, 0f));
+            GameObject hopRoot = Child("Mesh", body.transform, new Vector3(0f, -BodyHeight, 0f));
             GameObject jelly = Child("Jelly", hopRoot.transform, Vector3.zero);
             jelly.AddComponent(ModType("JellyMod.JellyAnimationController"));
             SkinnedMeshRenderer skin = jelly.AddComponent<SkinnedMeshRenderer>();

@@ -75,7 +75,7 @@ namespace JellyMod.Tests
             Assert.True(Flat(Body(jelly).position, loot) < before - 1.5f);
 
             // A loose item it fits, within 6 m and off its way, turns it toward the item.
-            Vector3 itemAt = Body(jelly).position + new Vector3(0f, -0.8f, 5f);
+            Vector3 itemAt = Vector3.Scale(Body(jelly).position, new Vector3(1f, 0f, 1f)) + new Vector3(0f, 0.2f, 5f);
             LevelGenerator.SpawnItem("Tool", SemiFunc.itemType.melee, SemiFunc.itemVolume.small, itemAt);
             Watch(jelly, 0.6f);
             Assert.Equal(State.Roam, jelly.currentState);

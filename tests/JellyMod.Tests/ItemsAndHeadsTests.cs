@@ -80,7 +80,7 @@ namespace JellyMod.Tests
             Assert.True(Held(jelly, gem) && Held(jelly, gun));
 
             Vector3 start = Centre(jelly);
-            EnemyDirector.instance.SetInvestigate(start + new Vector3(4f, 0f, 0f), 10f);
+            EnemyDirector.instance.SetInvestigate(start + new Vector3(6f, 0f, 0f), 10f);
             Host.Run(1.5f);
             Assert.True(Vector3.Distance(start, Centre(jelly)) > 2f, "it moves off to the noise");
             Assert.True(body.ContainsPoint(gem.centerPoint, 0f) && body.ContainsPoint(gun.centerPoint, 0f));

@@ -121,7 +121,7 @@ namespace JellyMod.Tests
             UnityEngine.Object.Destroy(step.gameObject);
             Host.Run(0.5f);
             Vector3 spot = Body(jelly).position;
-            Body(jelly).position = spot + new Vector3(1.5f, -2f, 0f);
+            Body(jelly).position = spot + new Vector3(1.5f, -1.8f, 0f);
             Assert.True(RunUntil(() => Body(jelly).position.y > 0f, 0.4f));
             Assert.True(Host.Logged("fell through the level (under the floor); put back at (0.00, 0.00, 0.00)"));
             Host.Run(0.2f);

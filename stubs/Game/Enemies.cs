@@ -8,10 +8,7 @@ using UnityEngine.AI;
 using UnityEngine.Events;
 using Random = UnityEngine.Random;
 
-public class RarityPreset : ScriptableObject
-{
-    public float chance = 100f;
-}
+public class RarityPreset : ScriptableObject { }
 
 public class GrabForce : ScriptableObject
 {

@@ -175,7 +175,6 @@ public class PlayerHealth : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
     public int health = 100;
-    public int maxHealth = 100;
 
     private float _invincible;
 

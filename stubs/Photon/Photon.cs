@@ -18,7 +18,6 @@ namespace Photon.Realtime
     {
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public bool IsLocal => PhotonNetwork.LocalPlayer == this;
         public bool IsMasterClient => PhotonNetwork.MasterClient == this;
 
         public Player(int actorNumber, string nickName)
@@ -139,7 +138,6 @@ namespace Photon.Pun
         }
 
         public int OwnerActorNr => Owner.ActorNumber;
-        public bool IsMine => Owner == PhotonNetwork.LocalPlayer;
 
         private void Awake()
         {

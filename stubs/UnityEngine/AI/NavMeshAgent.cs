@@ -17,7 +17,6 @@ namespace UnityEngine.AI
 
         [SerializeField] private float _speed = 3.5f;
         [SerializeField] private float _acceleration = 8f;
-        [SerializeField] private float _stoppingDistance;
         private Vector3 _destination;
         private Vector3 _velocity;
         private bool _hasPath;
@@ -29,7 +28,6 @@ namespace UnityEngine.AI
 
         public float speed { get { return _speed; } set { _speed = value; } }
         public float acceleration { get { return _acceleration; } set { _acceleration = value; } }
-        public float stoppingDistance { get { return _stoppingDistance; } set { _stoppingDistance = value; } }
         public Vector3 velocity { get { return _velocity; } set { _velocity = value; } }
         /// <summary>While true the agent brakes to a stop but keeps its path.</summary>
         public bool isStopped { get { return _isStopped; } set { _isStopped = value; } }
@@ -45,10 +43,6 @@ namespace UnityEngine.AI
 
         /// <summary>The next corner of the path: the destination while there is a path, else where the agent stands.</summary>
         public Vector3 steeringTarget => _hasPath ? _destination : transform.position;
-
-        public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
-
-        public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, PlaceDistance, -1);
 
         /// <summary>Heads for the walkable point nearest the target; false when the agent is off or there is no walkable surface.</summary>
         public bool SetDestination(Vector3 target)
@@ -92,7 +86,7 @@ namespace UnityEngine.AI
             }
         }
 
-        private float ArriveDistance => Mathf.Max(_stoppingDistance, 0.05f);
+        private const float ArriveDistance = 0.05f;
 
         private Vector3 FlatTo(Vector3 position) => new Vector3(_destination.x - position.x, 0f, _destination.z - position.z);
 
@@ -108,7 +102,7 @@ namespace UnityEngine.AI
             if (_hasPath && !_isStopped)
             {
                 // Brakes so it can stop at the stopping distance.
-                float brake = Mathf.Sqrt(2f * Mathf.Max(0f, _acceleration) * Mathf.Max(0f, left - _stoppingDistance));
+                float brake = Mathf.Sqrt(2f * Mathf.Max(0f, _acceleration) * Mathf.Max(0f, left));
                 wanted = to / left * Mathf.Min(_speed, Mathf.Max(brake, 0.1f));
             }
             _velocity = Toward(_velocity, wanted, Mathf.Max(0f, _acceleration) * dt);

@@ -8,7 +8,6 @@ namespace UnityEngine
         [SerializeField] private int _samples;
         [SerializeField] private int _channels;
         [SerializeField] private int _frequency;
-        [SerializeField] private bool _stream;
         [SerializeField] private float[] _data = new float[0];
 
         private AudioClip() { }
@@ -25,17 +24,9 @@ namespace UnityEngine
                 _samples = lengthSamples,
                 _channels = channels,
                 _frequency = frequency,
-                _stream = stream,
                 _data = new float[(long)lengthSamples * channels],
             };
         }
-
-        /// <summary>Samples per channel.</summary>
-        public int samples => _samples;
-
-        public int channels => _channels;
-
-        public int frequency => _frequency;
 
         /// <summary>Length in seconds.</summary>
         public float length => _frequency > 0 ? (float)_samples / _frequency : 0f;
@@ -52,21 +43,6 @@ namespace UnityEngine
             long start = (long)offsetSamples * _channels;
             int count = (int)Math.Min(data.Length, _data.Length - start);
             Array.Copy(data, 0, _data, start, count);
-            return true;
-        }
-
-        /// <summary>Reads interleaved samples from offsetSamples (per channel) on, up to the clip's end.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= _samples)
-            {
-                Debug.LogError("AudioClip.GetData failed; offsetSamples is out of range.");
-                return false;
-            }
-            long start = (long)offsetSamples * _channels;
-            int count = (int)Math.Min(data.Length, _data.Length - start);
-            Array.Copy(_data, start, data, 0, count);
             return true;
         }
     }

@@ -123,9 +123,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => StandInEngine.StartCoroutine(this, routine);
 
-        public void StopAllCoroutines() => StandInEngine.StopCoroutinesOf(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class Coroutine

@@ -67,8 +67,6 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -94,8 +92,6 @@ namespace UnityEngine
             if (sortMode == FindObjectsSortMode.InstanceID) found = found.OrderBy(c => c.GetInstanceID());
             return found.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
     }
 
     public class ScriptableObject : Object

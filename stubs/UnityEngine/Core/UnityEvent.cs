@@ -14,8 +14,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-
         public void Invoke()
         {
             foreach (UnityAction listener in _listeners.ToArray())

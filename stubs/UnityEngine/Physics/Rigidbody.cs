@@ -44,8 +44,6 @@ namespace UnityEngine
         /// <summary>The centre of the body's solid colliders' bounds, or its position when it has none.</summary>
         public Vector3 worldCenterOfMass => SolidBounds(out Bounds b) ? b.center : position;
 
-        public Vector3 centerOfMass => transform.InverseTransformPoint(worldCenterOfMass);
-
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (!_isKinematic) _linearVelocity += Change(force, mode);
@@ -67,10 +65,6 @@ namespace UnityEngine
                 default: return amount;
             }
         }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
 
         /// <summary>The body's own enabled, non-trigger colliders on active objects (not those of a child body).</summary>
         private List<Collider> SolidColliders()

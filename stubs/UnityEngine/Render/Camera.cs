@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Camera (Unity engine rendering): the main camera and a perspective view (field of view, 16:9) used for visibility, written from the plug-in's calls.
+// Stand-in for UnityEngine.Camera (Unity engine rendering): the main camera and a perspective view (60 degrees, 16:9) used for visibility, written from the plug-in's calls.
 namespace UnityEngine
 {
     public class Camera : Behaviour
@@ -22,41 +22,6 @@ namespace UnityEngine
                 }
                 return first;
             }
-        }
-
-        /// <summary>Vertical field of view in degrees.</summary>
-        public float fieldOfView
-        {
-            get { return _fieldOfView; }
-            set { _fieldOfView = Mathf.Clamp(value, 1e-5f, 179f); }
-        }
-
-        public float nearClipPlane
-        {
-            get { return _nearClipPlane; }
-            set { _nearClipPlane = value; }
-        }
-
-        public float farClipPlane
-        {
-            get { return _farClipPlane; }
-            set { _farClipPlane = value; }
-        }
-
-        /// <summary>Width over height of the view.</summary>
-        public float aspect
-        {
-            get { return _aspect; }
-            set { _aspect = value; }
-        }
-
-        /// <summary>Viewport position (0..1 across the view, bottom left at 0,0) and, as z, the distance in front of the camera.</summary>
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 p = ToView(position);
-            float ty = (float)System.Math.Tan(_fieldOfView * 0.5f * Mathf.Deg2Rad), tx = ty * _aspect;
-            float w = Mathf.Abs(p.z) < 1e-6f ? 1e-6f : p.z;
-            return new Vector3(p.x / (w * tx) * 0.5f + 0.5f, p.y / (w * ty) * 0.5f + 0.5f, p.z);
         }
 
         /// <summary>The point in the camera's own frame: x right, y up, z along its view.</summary>

@@ -8,9 +8,6 @@ namespace UnityEngine
         [SerializeField] private Mesh _sharedMesh;
         [SerializeField] private Transform[] _bones = new Transform[0];
         [SerializeField] private Transform _rootBone;
-        [SerializeField] private Bounds _localBounds;
-        [SerializeField] private bool _hasLocalBounds;
-        [SerializeField] private bool _updateWhenOffscreen;
 
         /// <summary>The mesh, shared by reference (a copy of the object shares it too).</summary>
         public Mesh sharedMesh
@@ -32,42 +29,9 @@ namespace UnityEngine
             set { _rootBone = value; }
         }
 
-        /// <summary>The box used for the world bounds, in the root bone's space (this transform's without one).
-        /// Until set it is the shared mesh's bounds, placed by this transform.</summary>
-        public Bounds localBounds
-        {
-            get { return _hasLocalBounds ? _localBounds : (_sharedMesh != null ? _sharedMesh.bounds : default(Bounds)); }
-            set
-            {
-                _localBounds = value;
-                _hasLocalBounds = true;
-            }
-        }
-
-        /// <summary>When true the world bounds are taken from the posed vertices every time.</summary>
-        public bool updateWhenOffscreen
-        {
-            get { return _updateWhenOffscreen; }
-            set { _updateWhenOffscreen = value; }
-        }
-
         internal override Bounds WorldBounds()
         {
             if (_sharedMesh == null) return base.WorldBounds();
-            if (_updateWhenOffscreen)
-            {
-                Vector3[] verts = _sharedMesh.vertices;
-                if (verts.Length == 0) return base.WorldBounds();
-                Matrix4x4 l2w = transform.localToWorldMatrix;
-                Bounds world = new Bounds(l2w.MultiplyPoint3x4(verts[0]), Vector3.zero);
-                for (int i = 1; i < verts.Length; i++) world.Encapsulate(l2w.MultiplyPoint3x4(verts[i]));
-                return world;
-            }
-            if (_hasLocalBounds)
-            {
-                Transform space = _rootBone != null ? _rootBone : transform;
-                return TransformBounds(_localBounds, space.localToWorldMatrix);
-            }
             return TransformBounds(_sharedMesh.bounds, transform.localToWorldMatrix);
         }
 

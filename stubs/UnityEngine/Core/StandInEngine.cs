@@ -37,6 +37,7 @@ namespace UnityEngine
             Time.frameCount++;
             _fixedAccumulator += dt;
             float frameStart = Time.time;
+            StartPending();
             while (_fixedAccumulator >= Time.fixedDeltaTime - 1e-5f)
             {
                 _fixedAccumulator -= Time.fixedDeltaTime;
@@ -48,13 +49,7 @@ namespace UnityEngine
             Time.unscaledTime += dt;
             Time.realtimeSinceStartup += dt;
             Time.deltaTime = dt;
-            foreach (MonoBehaviour b in Behaviours())
-            {
-                if (b.started || !b.isActiveAndEnabled) continue;
-                b.started = true;
-                object routine = b.SendMessageNow("Start");
-                if (routine is IEnumerator e) StartCoroutine(b, e);
-            }
+            StartPending();
             Send("Update");
             EngineUpdate?.Invoke(dt);
             StepCoroutines();
@@ -86,6 +81,18 @@ namespace UnityEngine
             Exceptions.Clear();
         }
 
+        /// <summary>Start, before a behaviour's first FixedUpdate or Update.</summary>
+        private static void StartPending()
+        {
+            foreach (MonoBehaviour b in Behaviours())
+            {
+                if (b.started || !b.isActiveAndEnabled) continue;
+                b.started = true;
+                object routine = b.SendMessageNow("Start");
+                if (routine is IEnumerator e) StartCoroutine(b, e);
+            }
+        }
+
         private static IEnumerable<MonoBehaviour> Behaviours()
         {
             return GameObject.All.ToArray().Where(g => g.activeInHierarchy)
@@ -110,7 +117,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Behaviours())
             {
                 if (!b.isActiveAndEnabled || Component.FindMessage(b.GetType(), message) == null) continue;
-                if (message != "FixedUpdate" && !b.started) continue;
+                if (!b.started) continue;
                 b.SendMessageNow(message);
             }
         }

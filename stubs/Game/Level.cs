@@ -101,7 +101,8 @@ public class LevelGenerator : MonoBehaviour
         return go;
     }
 
-    private static GameObject Part(string name, Transform parent, Vector3 localPosition, string layer = "Default")
+    /// <summary>A child object at the local position, on the layer.</summary>
+    internal static GameObject Part(string name, Transform parent, Vector3 localPosition, string layer = "Default")
     {
         GameObject go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
         go.transform.SetParent(parent, false);

@@ -102,9 +102,7 @@ public class PlayerVisionTarget : MonoBehaviour
 
 public class PlayerLocalCamera : MonoBehaviour
 {
-    public Transform overrideTransform;
-
-    public Transform GetOverrideTransform() => overrideTransform != null ? overrideTransform : transform;
+    public Transform GetOverrideTransform() => transform;
 }
 
 public class PlayerVoiceChat : MonoBehaviour

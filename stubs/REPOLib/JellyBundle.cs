@@ -42,14 +42,6 @@ namespace REPOLib
             AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(fullName)).FirstOrDefault(t => t != null)
             ?? throw new InvalidOperationException("The bundle's script " + fullName + " isn't loaded.");
 
-        private static GameObject Child(string name, Transform parent, Vector3 localPosition, string layer = "Default")
-        {
-            GameObject go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
-            go.transform.SetParent(parent, false);
-            go.transform.localPosition = localPosition;
-            return go;
-        }
-
         private static GameObject BuildPrefab()
         {
             GameObject root = new GameObject("Enemy - Jelly");
@@ -58,11 +50,11 @@ namespace REPOLib
             EnemyParent parent = root.AddComponent<EnemyParent>();
             parent.enemyName = "Jelly";
             parent.difficulty = EnemyParent.Difficulty.Difficulty2;
-            GameObject enable = Child("Enable", root.transform, Vector3.zero);
+            GameObject enable = LevelGenerator.Part("Enable", root.transform, Vector3.zero);
             enable.SetActive(false);
             parent.EnableObject = enable;
 
-            GameObject controller = Child("Controller", enable.transform, Vector3.zero);
+            GameObject controller = LevelGenerator.Part("Controller", enable.transform, Vector3.zero);
             Enemy enemy = controller.AddComponent<Enemy>();
             parent.Enemy = enemy;
             enemy.EnemyParent = parent;
@@ -72,7 +64,7 @@ namespace REPOLib
             enemy.StateInvestigate = controller.AddComponent<EnemyStateInvestigate>();
             enemy.Vision = controller.AddComponent<EnemyVision>();
             enemy.Vision.Enemy = enemy;
-            enemy.Vision.VisionTransform = Child("Vision", controller.transform, new Vector3(0f, 1.5f, 0f)).transform;
+            enemy.Vision.VisionTransform = LevelGenerator.Part("Vision", controller.transform, new Vector3(0f, 1.5f, 0f)).transform;
             enemy.Health = controller.AddComponent<EnemyHealth>();
             enemy.Health.health = 300;
             enemy.NavMeshAgent = controller.AddComponent<EnemyNavMeshAgent>();
@@ -81,9 +73,9 @@ namespace REPOLib
             enemy.HasJump = true;
             enemy.Grounded = controller.AddComponent<EnemyGrounded>();
             enemy.HasGrounded = true;
-            Transform follow = Child("Follow Target", controller.transform, new Vector3(0f, BodyHeight, 0f)).transform;
+            Transform follow = LevelGenerator.Part("Follow Target", controller.transform, new Vector3(0f, BodyHeight, 0f)).transform;
 
-            GameObject body = Child("Rigidbody", enable.transform, new Vector3(0f, BodyHeight, 0f), "PhysGrabObject");
+            GameObject body = LevelGenerator.Part("Rigidbody", enable.transform, new Vector3(0f, BodyHeight, 0f), "PhysGrabObject");
             EnemyRigidbody enemyBody = body.AddComponent<EnemyRigidbody>();
             enemy.Rigidbody = enemyBody;
             enemy.Grounded.enemyRigidbody = enemyBody;
@@ -99,11 +91,11 @@ namespace REPOLib
             enemyBody.physGrabObject.boundingBox = new Vector3(Width, Height, Width);
             // The core collider sits on its own child: the animation pulls body colliders toward the body's middle line.
             // As an enemy's body is, it is narrower than the visual cube.
-            BoxCollider core = Child("Core", body.transform, new Vector3(0f, Height / 2f - BodyHeight, 0f), "PhysGrabObject").AddComponent<BoxCollider>();
+            BoxCollider core = LevelGenerator.Part("Core", body.transform, new Vector3(0f, Height / 2f - BodyHeight, 0f), "PhysGrabObject").AddComponent<BoxCollider>();
             core.size = new Vector3(BodyWidth, Height, BodyWidth);
 
-            GameObject hopRoot = Child("Mesh", body.transform, new Vector3(0f, -BodyHeight, 0f));
-            GameObject jelly = Child("Jelly", hopRoot.transform, Vector3.zero);
+            GameObject hopRoot = LevelGenerator.Part("Mesh", body.transform, new Vector3(0f, -BodyHeight, 0f));
+            GameObject jelly = LevelGenerator.Part("Jelly", hopRoot.transform, Vector3.zero);
             jelly.AddComponent(ModType("JellyMod.JellyAnimationController"));
             SkinnedMeshRenderer skin = jelly.AddComponent<SkinnedMeshRenderer>();
             skin.sharedMesh = CubeMesh(4);
@@ -118,19 +110,19 @@ namespace REPOLib
         private static void Rig(Transform jelly, SkinnedMeshRenderer skin)
         {
             List<Transform> bones = new List<Transform>();
-            Transform rootBone = Child("Root", jelly, Vector3.zero).transform;
+            Transform rootBone = LevelGenerator.Part("Root", jelly, Vector3.zero).transform;
             bones.Add(rootBone);
             Transform spine = rootBone;
             for (int i = 1; i <= 3; i++)
             {
-                spine = Child("Spine" + i, spine, new Vector3(0f, Height / 4f, 0f)).transform;
+                spine = LevelGenerator.Part("Spine" + i, spine, new Vector3(0f, Height / 4f, 0f)).transform;
                 bones.Add(spine);
             }
-            Child("Spine3_end", spine, new Vector3(0f, Height / 4f, 0f));
+            LevelGenerator.Part("Spine3_end", spine, new Vector3(0f, Height / 4f, 0f));
             for (int i = 0; i < 8; i++)
             {
                 Vector3 corner = new Vector3((i & 1) == 0 ? -Width / 2f : Width / 2f, (i & 2) == 0 ? 0f : Height, (i & 4) == 0 ? -Width / 2f : Width / 2f);
-                bones.Add(Child("Corner" + (i + 1), rootBone, corner).transform);
+                bones.Add(LevelGenerator.Part("Corner" + (i + 1), rootBone, corner).transform);
             }
             skin.rootBone = rootBone;
             skin.bones = bones.ToArray();

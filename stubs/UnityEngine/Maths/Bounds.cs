@@ -87,5 +87,16 @@ namespace UnityEngine
             distance = (float)tNear;
             return true;
         }
+
+        /// <summary>The world axis-aligned box around this local box placed by the matrix (rotated and scaled).</summary>
+        internal Bounds Transformed(Matrix4x4 m)
+        {
+            Vector3 h = _extents;
+            Vector3 extents = new Vector3(
+                Mathf.Abs(m.m00) * h.x + Mathf.Abs(m.m01) * h.y + Mathf.Abs(m.m02) * h.z,
+                Mathf.Abs(m.m10) * h.x + Mathf.Abs(m.m11) * h.y + Mathf.Abs(m.m12) * h.z,
+                Mathf.Abs(m.m20) * h.x + Mathf.Abs(m.m21) * h.y + Mathf.Abs(m.m22) * h.z);
+            return new Bounds(m.MultiplyPoint3x4(_center), extents * 2f);
+        }
     }
 }

@@ -51,39 +51,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        /// <summary>Euler angles in degrees, each in 0..360, such that Euler(eulerAngles) == this.</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                Normalised(this, out float qx, out float qy, out float qz, out float qw);
-                float m12 = 2f * (qy * qz - qw * qx);
-                float ex, ey, ez;
-                if (Math.Abs(m12) < 0.999999f)
-                {
-                    ex = (float)Math.Asin(-m12);
-                    float m02 = 2f * (qx * qz + qw * qy);
-                    float m22 = 1f - 2f * (qx * qx + qy * qy);
-                    float m10 = 2f * (qx * qy + qw * qz);
-                    float m11 = 1f - 2f * (qx * qx + qz * qz);
-                    ey = (float)Math.Atan2(m02, m22);
-                    ez = (float)Math.Atan2(m10, m11);
-                }
-                else
-                {
-                    // Gimbal lock: looking straight up or down; put the whole turn into Y.
-                    ex = m12 < 0f ? (float)(Math.PI / 2) : (float)(-Math.PI / 2);
-                    float m00 = 1f - 2f * (qy * qy + qz * qz);
-                    float m20 = 2f * (qx * qz - qw * qy);
-                    ey = (float)Math.Atan2(-m20, m00);
-                    ez = 0f;
-                }
-                return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
-            }
-        }
-
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         /// <summary>Rotation whose +Z is <paramref name="forward"/> and whose +Y leans toward
@@ -132,23 +99,14 @@ namespace UnityEngine
                 float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
                 q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
             }
-            Normalised(q, out q.x, out q.y, out q.z, out q.w);
-            return q;
+            return Normalized(q);
         }
 
-        static void Normalised(Quaternion q, out float x, out float y, out float z, out float w)
+        /// <summary>The rotation scaled to unit length; identity for a zero quaternion.</summary>
+        internal static Quaternion Normalized(Quaternion q)
         {
             float n = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-            if (n < 1e-12f) { x = 0f; y = 0f; z = 0f; w = 1f; return; }
-            x = q.x / n; y = q.y / n; z = q.z / n; w = q.w / n;
-        }
-
-        static float Wrap360(float deg)
-        {
-            deg %= 360f;
-            if (deg < 0f) deg += 360f;
-            if (deg >= 360f) deg -= 360f;
-            return deg;
+            return n < 1e-12f ? identity : new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
         }
     }
 }

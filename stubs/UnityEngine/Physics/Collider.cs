@@ -80,16 +80,7 @@ namespace UnityEngine
         public Vector3 size { get { return _size; } set { _size = value; } }
 
         /// <summary>The box of the rotated, scaled local box.</summary>
-        internal override Bounds WorldBounds()
-        {
-            Matrix4x4 m = transform.localToWorldMatrix;
-            Vector3 h = _size * 0.5f;
-            Vector3 extents = new Vector3(
-                Mathf.Abs(m.m00) * h.x + Mathf.Abs(m.m01) * h.y + Mathf.Abs(m.m02) * h.z,
-                Mathf.Abs(m.m10) * h.x + Mathf.Abs(m.m11) * h.y + Mathf.Abs(m.m12) * h.z,
-                Mathf.Abs(m.m20) * h.x + Mathf.Abs(m.m21) * h.y + Mathf.Abs(m.m22) * h.z);
-            return new Bounds(m.MultiplyPoint3x4(_center), extents * 2f);
-        }
+        internal override Bounds WorldBounds() => new Bounds(_center, _size).Transformed(transform.localToWorldMatrix);
     }
 
     public class SphereCollider : Collider

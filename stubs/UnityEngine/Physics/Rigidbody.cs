@@ -119,7 +119,7 @@ namespace UnityEngine
             Transform t = transform;
             t.position += _linearVelocity * dt;
             float spin = _angularVelocity.magnitude;
-            if (spin > 1e-6f) t.rotation = Normalized(Quaternion.AngleAxis(spin * dt * Mathf.Rad2Deg, _angularVelocity) * t.rotation);
+            if (spin > 1e-6f) t.rotation = Quaternion.Normalized(Quaternion.AngleAxis(spin * dt * Mathf.Rad2Deg, _angularVelocity) * t.rotation);
         }
 
         /// <summary>
@@ -189,12 +189,6 @@ namespace UnityEngine
                 if (Physics.GetIgnoreCollision(c, other) || Physics.GetIgnoreLayerCollision(c.gameObject.layer, other.gameObject.layer)) return true;
             }
             return false;
-        }
-
-        private static Quaternion Normalized(Quaternion q)
-        {
-            float n = Mathf.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-            return n > 1e-6f ? new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n) : Quaternion.identity;
         }
     }
 }

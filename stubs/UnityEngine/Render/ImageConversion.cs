@@ -23,7 +23,6 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) return false;
             tex._width = width;
             tex._height = height;
-            tex._readable = !markNonReadable;
             return true;
         }
 

@@ -12,8 +12,6 @@ namespace UnityEngine
         [SerializeField] private bool _receiveShadows = true;
         [SerializeField] private LightProbeUsage _lightProbeUsage = LightProbeUsage.BlendProbes;
         [SerializeField] private ReflectionProbeUsage _reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-        // Which slots hold this renderer's own copy (made by `material`/`materials`); a copied renderer starts fresh.
-        private Material[] _instances;
 
         public bool enabled
         {
@@ -59,7 +57,6 @@ namespace UnityEngine
             set
             {
                 _materials = value == null ? new Material[0] : (Material[])value.Clone();
-                _instances = null;
             }
         }
 
@@ -71,45 +68,7 @@ namespace UnityEngine
             {
                 if (_materials.Length == 0) _materials = new Material[1];
                 _materials[0] = value;
-                if (_instances != null && _instances.Length > 0) _instances[0] = null;
             }
-        }
-
-        /// <summary>This renderer's own copy of the first material, made on first access.</summary>
-        public Material material
-        {
-            get { return _materials.Length > 0 ? Instance(0) : null; }
-            set { sharedMaterial = value; }
-        }
-
-        /// <summary>This renderer's own copies of all its materials, made on first access.</summary>
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < _materials.Length; i++) Instance(i);
-                return (Material[])_materials.Clone();
-            }
-            set { sharedMaterials = value; }
-        }
-
-        private Material Instance(int slot)
-        {
-            if (_instances == null || _instances.Length != _materials.Length)
-            {
-                Material[] grown = new Material[_materials.Length];
-                if (_instances != null) System.Array.Copy(_instances, grown, System.Math.Min(_instances.Length, grown.Length));
-                _instances = grown;
-            }
-            Material shared = _materials[slot];
-            if (shared == null) return null;
-            if (!ReferenceEquals(_instances[slot], shared))
-            {
-                Material copy = new Material(shared) { name = shared.name + " (Instance)" };
-                _materials[slot] = copy;
-                _instances[slot] = copy;
-            }
-            return _materials[slot];
         }
 
         /// <summary>The world-space box around what this renderer draws.</summary>
@@ -122,19 +81,6 @@ namespace UnityEngine
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
 
         internal virtual bool HasGeometry() => false;
-
-        /// <summary>The axis-aligned world box around a local box's eight corners.</summary>
-        internal static Bounds TransformBounds(Bounds local, Matrix4x4 localToWorld)
-        {
-            Vector3 min = local.min, max = local.max;
-            Bounds world = new Bounds(localToWorld.MultiplyPoint3x4(min), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-            {
-                Vector3 corner = new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z);
-                world.Encapsulate(localToWorld.MultiplyPoint3x4(corner));
-            }
-            return world;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -150,7 +96,7 @@ namespace UnityEngine
         {
             Mesh mesh = FilterMesh();
             if (mesh == null) return base.WorldBounds();
-            return TransformBounds(mesh.bounds, transform.localToWorldMatrix);
+            return mesh.bounds.Transformed(transform.localToWorldMatrix);
         }
 
         internal override bool HasGeometry()

@@ -32,7 +32,7 @@ namespace UnityEngine
         internal override Bounds WorldBounds()
         {
             if (_sharedMesh == null) return base.WorldBounds();
-            return TransformBounds(_sharedMesh.bounds, transform.localToWorldMatrix);
+            return _sharedMesh.bounds.Transformed(transform.localToWorldMatrix);
         }
 
         internal override bool HasGeometry() => _sharedMesh != null && _sharedMesh.vertexCount > 0;

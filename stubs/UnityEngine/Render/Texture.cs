@@ -42,10 +42,6 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        [SerializeField] internal TextureFormat _format;
-        [SerializeField] internal bool _mipChain;
-        [SerializeField] internal bool _readable = true;
-
         private Texture2D() { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -53,8 +49,6 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) throw new System.ArgumentException("Texture dimensions must be positive.");
             _width = width;
             _height = height;
-            _format = textureFormat;
-            _mipChain = mipChain;
             name = "";
         }
     }

@@ -25,20 +25,11 @@ namespace JellyMod.Tests
         private static JellyAnimationController Anim(JellyController jelly) =>
             jelly.GetComponentInParent<EnemyParent>().GetComponentInChildren<JellyAnimationController>(true);
 
-        private static BoxCollider Core(JellyController jelly) => jelly.GetComponent<Enemy>().Rigidbody.GetComponentInChildren<BoxCollider>();
-
-        private static void Wall(Vector3 centre, Vector3 size)
-        {
-            BoxCollider box = new GameObject("Wall").AddComponent<BoxCollider>();
-            box.transform.position = centre;
-            box.size = size;
-        }
-
         /// <summary>A grab press aimed 0.7 m beside the cube's middle: on the visual cube, past its core.</summary>
         private PhysGrabber GrabBeside(JellyController jelly)
         {
             Transform camera = _player.localCamera.transform;
-            camera.rotation = Quaternion.LookRotation(Core(jelly).bounds.center + Vector3.right * 0.7f - camera.position);
+            camera.rotation = Quaternion.LookRotation(Host.Core(jelly).bounds.center + Vector3.right * 0.7f - camera.position);
             InputManager.Press(InputKey.Grab);
             StandInEngine.Frame();
             return _player.physGrabber;
@@ -99,7 +90,7 @@ namespace JellyMod.Tests
             Transform spine = anim.GetComponentsInChildren<Transform>().First(t => t.name == "Spine3");
             Transform corner = anim.GetComponentsInChildren<Transform>().First(t => t.name == "Corner8");
             Vector3 cornerRest = corner.localPosition;
-            Assert.True(Core(jelly).bounds.size.x < anim.GetComponent<SkinnedMeshRenderer>().bounds.size.x * 0.5f);
+            Assert.True(Host.Core(jelly).bounds.size.x < anim.GetComponent<SkinnedMeshRenderer>().bounds.size.x * 0.5f);
             Watch(jelly, 1.2f);
             Walk(new Vector3(0f, 0f, 16f));
             float lean = 0f, lag = 0f;
@@ -140,12 +131,12 @@ namespace JellyMod.Tests
         public void DoorwaySqueezesTheCubeAndItsCoreAndItSpringsBackInTheOpen()
         {
             JellyController jelly = Level(new Vector3(0f, 0f, -4f));
-            Wall(new Vector3(-3.4f, 1.5f, 0f), new Vector3(6f, 3f, 0.4f));
-            Wall(new Vector3(3.4f, 1.5f, 0f), new Vector3(6f, 3f, 0.4f)); // a 0.8 m gap
-            Wall(new Vector3(0f, 3f, 0f), new Vector3(2f, 1f, 0.4f)); // its low ceiling at 2.5 m
+            Host.Box("Wall", new Vector3(-3.4f, 1.5f, 0f), new Vector3(6f, 3f, 0.4f));
+            Host.Box("Wall", new Vector3(3.4f, 1.5f, 0f), new Vector3(6f, 3f, 0.4f)); // a 0.8 m gap
+            Host.Box("Wall", new Vector3(0f, 3f, 0f), new Vector3(2f, 1f, 0.4f)); // its low ceiling at 2.5 m
             JellyAnimationController anim = Anim(jelly);
             Transform body = jelly.GetComponent<Enemy>().Rigidbody.transform;
-            float core = Core(jelly).size.x, squeeze = 0f, tall = 0f, narrowCore = 9f;
+            float core = Host.Core(jelly).size.x, squeeze = 0f, tall = 0f, narrowCore = 9f;
             Watch(jelly, 1.2f);
             Walk(new Vector3(0f, 0f, 9f));
             Watch(jelly, 4.5f, () =>
@@ -153,11 +144,11 @@ namespace JellyMod.Tests
                 if (Mathf.Abs(body.position.z) > 0.5f) return;
                 squeeze = Mathf.Max(squeeze, anim.SqueezeAmount);
                 tall = Mathf.Max(tall, anim.hopRoot.localScale.y);
-                narrowCore = Mathf.Min(narrowCore, Core(jelly).size.x);
+                narrowCore = Mathf.Min(narrowCore, Host.Core(jelly).size.x);
             });
             Assert.True(squeeze > 0.5f && tall > 1.15f && narrowCore < core - 0.05f, $"squeeze {squeeze}, tall {tall}, core {narrowCore}");
             Assert.True(body.position.z > 3f);
-            Assert.True(anim.SqueezeAmount < 0.1f && Core(jelly).size.x > core - 0.03f, $"squeeze {anim.SqueezeAmount}, core {Core(jelly).size.x}");
+            Assert.True(anim.SqueezeAmount < 0.1f && Host.Core(jelly).size.x > core - 0.03f, $"squeeze {anim.SqueezeAmount}, core {Host.Core(jelly).size.x}");
         }
 
         [Fact]
@@ -210,12 +201,12 @@ namespace JellyMod.Tests
         {
             JellyController jelly = Level(new Vector3(0f, 0f, 3f));
             Watch(jelly, 1.3f);
-            float core = Core(jelly).size.x;
+            float core = Host.Core(jelly).size.x;
             Plugin.GrabLog.Value = true;
             try
             {
                 Assert.Same(jelly.GetComponent<Enemy>().Rigidbody.physGrabObject, GrabBeside(jelly).grabbedPhysGrabObject);
-                Assert.Equal(core, Core(jelly).size.x);
+                Assert.Equal(core, Host.Core(jelly).size.x);
                 Assert.True(Host.Logged("grab press: aimed at its body") && Host.Logged("ray hit the cube"));
             }
             finally
@@ -279,8 +270,8 @@ namespace JellyMod.Tests
         {
             JellyController jelly = Level(new Vector3(0f, 0f, 4f));
             Watch(jelly, 1.3f);
-            Vector3 centre = Core(jelly).bounds.center;
-            Wall(centre + Vector3.right * 0.65f, new Vector3(0.4f, 3f, 3f)); // its face 0.45 m from the middle, past the core
+            Vector3 centre = Host.Core(jelly).bounds.center;
+            Host.Box("Wall", centre + Vector3.right * 0.65f, new Vector3(0.4f, 3f, 3f)); // its face 0.45 m from the middle, past the core
             Watch(jelly, 0.5f);
             SkinnedMeshRenderer skin = Anim(jelly).GetComponent<SkinnedMeshRenderer>();
             Mesh baked = new Mesh();

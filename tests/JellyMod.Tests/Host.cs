@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -38,7 +39,7 @@ namespace JellyMod.Tests
         internal static PlayerAvatar Level(int seed = 0)
         {
             Start();
-            Random.InitState(seed);
+            UnityEngine.Random.InitState(seed);
             PhotonNetwork.GoOffline();
             LevelGenerator.Generate();
             Log.Clear();
@@ -55,6 +56,28 @@ namespace JellyMod.Tests
         }
 
         internal static void Run(float seconds) => StandInEngine.Run(seconds);
+
+        /// <summary>Runs frames until done() holds or the time is up; true when it held.</summary>
+        internal static bool RunUntil(Func<bool> done, float seconds)
+        {
+            for (float t = 0f; t < seconds && !done(); t += StandInEngine.FrameTime) StandInEngine.Frame();
+            return done();
+        }
+
+        /// <summary>The cube's physics body.</summary>
+        internal static Rigidbody Body(JellyController jelly) => jelly.GetComponent<Enemy>().Rigidbody.rb;
+
+        /// <summary>The collider core of the cube's body.</summary>
+        internal static BoxCollider Core(JellyController jelly) => Body(jelly).GetComponentInChildren<BoxCollider>();
+
+        /// <summary>A solid box in the level.</summary>
+        internal static BoxCollider Box(string name, Vector3 centre, Vector3 size)
+        {
+            BoxCollider box = new GameObject(name).AddComponent<BoxCollider>();
+            box.transform.position = centre;
+            box.size = size;
+            return box;
+        }
 
         internal static bool Logged(string text) => Log.Any(line => line.Contains(text));
     }

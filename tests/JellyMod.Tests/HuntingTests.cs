@@ -26,8 +26,6 @@ namespace JellyMod.Tests
 
         private static Enemy Enemy(JellyController jelly) => jelly.GetComponent<Enemy>();
 
-        private static Rigidbody Body(JellyController jelly) => Enemy(jelly).Rigidbody.rb;
-
         private static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
 
         private static JellyController SpawnUnseen(Vector3 at, int seed = 0)
@@ -42,7 +40,7 @@ namespace JellyMod.Tests
             PlayerAvatar player = Host.Level();
             player.transform.position = new Vector3(0f, 0f, 7f);
             JellyController jelly = Host.Spawn("Enemy - Jelly", Vector3.zero);
-            Rigidbody body = Body(jelly);
+            Rigidbody body = Host.Body(jelly);
 
             var states = Watch(jelly, 4f, () => body.linearVelocity.y > 1f);
             Assert.Equal(new[] { State.Idle, State.Chase, State.Pounce }, states.Select(s => s.state));
@@ -70,12 +68,12 @@ namespace JellyMod.Tests
             Match zone = Regex.Match(string.Join("\n", Host.Log), @"picked loot zone Level Point \((-?\d+), (-?\d+)\)");
             Assert.True(zone.Success, string.Join("\n", Host.Log));
             Assert.True(Flat(new Vector3(float.Parse(zone.Groups[1].Value), 0f, float.Parse(zone.Groups[2].Value)), loot) <= 8f);
-            float before = Flat(Body(jelly).position, loot);
+            float before = Flat(Host.Body(jelly).position, loot);
             Watch(jelly, 2f);
-            Assert.True(Flat(Body(jelly).position, loot) < before - 1.5f);
+            Assert.True(Flat(Host.Body(jelly).position, loot) < before - 1.5f);
 
             // A loose item it fits, within 6 m and off its way, turns it toward the item.
-            Vector3 itemAt = Vector3.Scale(Body(jelly).position, new Vector3(1f, 0f, 1f)) + new Vector3(0f, 0.2f, 5f);
+            Vector3 itemAt = Vector3.Scale(Host.Body(jelly).position, new Vector3(1f, 0f, 1f)) + new Vector3(0f, 0.2f, 5f);
             LevelGenerator.SpawnItem("Tool", SemiFunc.itemType.melee, SemiFunc.itemVolume.small, itemAt);
             Watch(jelly, 0.6f);
             Assert.Equal(State.Roam, jelly.currentState);
@@ -128,7 +126,7 @@ namespace JellyMod.Tests
             Assert.Equal(State.Investigate, jelly.currentState);
             Watch(jelly, 6f, () => jelly.currentState != State.Investigate);
             Assert.Equal(State.Idle, jelly.currentState);
-            Assert.True(Flat(Body(jelly).position, noise) < 2.5f);
+            Assert.True(Flat(Host.Body(jelly).position, noise) < 2.5f);
         }
 
         [Fact]
@@ -169,7 +167,7 @@ namespace JellyMod.Tests
                 PlayerAvatar player = Host.Level();
                 player.transform.position = new Vector3(0f, 0f, 5f);
                 JellyController jelly = Host.Spawn("Enemy - Jelly", Vector3.zero);
-                Rigidbody body = Body(jelly);
+                Rigidbody body = Host.Body(jelly);
                 var states = Watch(jelly, 4f, () => body.linearVelocity.y > 1f);
                 Assert.Equal(State.Pounce, jelly.currentState);
                 Assert.InRange(Time.time - states.Last().at, 0.95f, 1.1f);
@@ -228,9 +226,9 @@ namespace JellyMod.Tests
                     Watch(jelly, 1.1f);
                     EnemyDirector.instance.SetInvestigate(new Vector3(18f, 0f, 0f), 50f);
                     Watch(jelly, 1f);
-                    Vector3 from = Body(jelly).position;
+                    Vector3 from = Host.Body(jelly).position;
                     Watch(jelly, 1f);
-                    moved[i] = Flat(Body(jelly).position, from);
+                    moved[i] = Flat(Host.Body(jelly).position, from);
                 }
                 Assert.InRange(moved[0], 2.2f, 2.6f);
                 Assert.InRange(moved[1] / moved[0], 1.9f, 2.1f);

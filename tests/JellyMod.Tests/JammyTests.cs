@@ -13,8 +13,6 @@ namespace JellyMod.Tests
         private static JellyController[] Minis() =>
             Object.FindObjectsByType<JellyController>(FindObjectsSortMode.None).Where(c => c.IsMini).ToArray();
 
-        private static Rigidbody Body(JellyController jelly) => jelly.GetComponent<Enemy>().Rigidbody.rb;
-
         private static EnemyParent Parent(JellyController jelly) => jelly.GetComponent<Enemy>().EnemyParent;
 
         private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
@@ -23,7 +21,7 @@ namespace JellyMod.Tests
         private static void KillInPit(JellyController jelly)
         {
             GameObject pit = new GameObject("Pit");
-            pit.transform.position = Body(jelly).position;
+            pit.transform.position = Host.Body(jelly).position;
             BoxCollider box = pit.AddComponent<BoxCollider>();
             box.size = Vector3.one * 3f;
             box.isTrigger = true;
@@ -61,11 +59,11 @@ namespace JellyMod.Tests
             foreach (JellyController mini in minis)
             {
                 Assert.True(Parent(mini).Spawned);
-                Vector3 offset = Flat(Body(mini).position - centre);
+                Vector3 offset = Flat(Host.Body(mini).position - centre);
                 Assert.Equal(mini.splitSpread, offset.magnitude, 2);
-                Assert.True(Vector3.Dot(Body(mini).linearVelocity, offset) > 0f && Body(mini).linearVelocity.y > 0f);
+                Assert.True(Vector3.Dot(Host.Body(mini).linearVelocity, offset) > 0f && Host.Body(mini).linearVelocity.y > 0f);
             }
-            Assert.True(Vector3.Dot(Body(minis[0]).position - centre, Body(minis[1]).position - centre) < 0f);
+            Assert.True(Vector3.Dot(Host.Body(minis[0]).position - centre, Host.Body(minis[1]).position - centre) < 0f);
         }
 
         [Fact]
@@ -158,7 +156,7 @@ namespace JellyMod.Tests
             JellyController[] minis = Minis();
             Assert.Equal(3, minis.Length);
             Vector3 sum = Vector3.zero;
-            foreach (JellyController mini in minis) sum += Flat(Body(mini).position - centre);
+            foreach (JellyController mini in minis) sum += Flat(Host.Body(mini).position - centre);
             Assert.True(sum.magnitude < 0.05f); // an even ring
 
             // The player 2.5 m away is left alone for the grace, then hunted.
@@ -197,7 +195,7 @@ namespace JellyMod.Tests
                 LevelGenerator.SpawnCart(new Vector3(4f, 0f, 0f));
                 JellyController mini = Host.Spawn(JellyVariants.MiniPrefabName, new Vector3(4f, 0f, 0f));
                 RunUntil(mini, JellyController.CartPhase.Calm, 3.5f);
-                Assert.Equal(4f, Body(mini).mass);
+                Assert.Equal(4f, Host.Body(mini).mass);
                 LevelGenerator.SpawnValuable(ValuableVolume.Type.Small, new Vector3(4.4f, 0.3f, 0f));
                 float calm = RunUntil(mini, JellyController.CartPhase.Warn);
                 Assert.InRange(calm, 10f, 30.1f);
@@ -209,7 +207,7 @@ namespace JellyMod.Tests
                 {
                     StandInEngine.Frame();
                     warn += Time.deltaTime;
-                    float speed = Flat(Body(mini).linearVelocity).magnitude;
+                    float speed = Flat(Host.Body(mini).linearVelocity).magnitude;
                     if (warn < 1f) early = Mathf.Max(early, speed);
                     else if (warn > 2f) late = Mathf.Max(late, speed);
                 }
@@ -218,9 +216,9 @@ namespace JellyMod.Tests
                 Assert.Equal(JellyController.CartPhase.Flee, mini.CurrentCartPhase);
                 Assert.Equal(1, mini.HeldItemCount);
 
-                float before = Flat(Body(mini).position - player.transform.position).magnitude;
+                float before = Flat(Host.Body(mini).position - player.transform.position).magnitude;
                 Host.Run(1.3f);
-                Assert.True(Flat(Body(mini).position - player.transform.position).magnitude > before + 5f);
+                Assert.True(Flat(Host.Body(mini).position - player.transform.position).magnitude > before + 5f);
                 Enemy enemy = mini.GetComponent<Enemy>();
                 Assert.True(Vector3.Distance(enemy.NavMeshAgent.GetDestination(), player.transform.position) >= 15f);
                 Assert.Equal(mini.chaseSpeed * 3f, enemy.NavMeshAgent.Agent.speed, 3);
@@ -241,7 +239,7 @@ namespace JellyMod.Tests
             JellyController mini = Host.Spawn(JellyVariants.MiniPrefabName, new Vector3(0f, 0f, 2.5f));
             RunUntil(mini, JellyController.CartPhase.Warn);
             Transform camera = player.localCamera.transform;
-            camera.rotation = Quaternion.LookRotation(Body(mini).worldCenterOfMass - camera.position);
+            camera.rotation = Quaternion.LookRotation(Host.Body(mini).worldCenterOfMass - camera.position);
             InputManager.Press(InputKey.Grab);
             Host.Run(2f);
             Assert.True(Host.Logged("escape was stopped by a grab"));

@@ -7,28 +7,6 @@ namespace JellyMod.Tests
 {
     public class MovementSafetyTests
     {
-        /// <summary>Runs frames until done() holds or the time is up; true when it held.</summary>
-        private static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (int i = 0; i < Mathf.RoundToInt(seconds * 60f); i++)
-            {
-                StandInEngine.Frame();
-                if (done()) return true;
-            }
-            return false;
-        }
-
-        private static Rigidbody Body(JellyController jelly) => jelly.GetComponent<Enemy>().Rigidbody.rb;
-
-        private static Collider Core(JellyController jelly) => Body(jelly).GetComponentInChildren<Collider>();
-
-        private static BoxCollider Box(string name, Vector3 centre, Vector3 size)
-        {
-            BoxCollider box = new GameObject(name).AddComponent<BoxCollider>();
-            box.transform.position = centre;
-            box.size = size;
-            return box;
-        }
 
         /// <summary>A Jelly at the origin with nobody in sight, sent past a 1.2 m high bench standing across its way.</summary>
         private static (JellyController, BoxCollider) JellyHeadingForABench()
@@ -36,7 +14,7 @@ namespace JellyMod.Tests
             Host.Level().transform.position = new Vector3(-18f, 0f, -18f);
             JellyController jelly = Host.Spawn("Enemy - Jelly", Vector3.zero);
             jelly.logStateChanges = true;
-            BoxCollider bench = Box("Bench", new Vector3(0f, 0.6f, 4f), new Vector3(2f, 1.2f, 0.6f));
+            BoxCollider bench = Host.Box("Bench", new Vector3(0f, 0.6f, 4f), new Vector3(2f, 1.2f, 0.6f));
             Host.Run(1.1f);
             EnemyDirector.instance.SetInvestigate(new Vector3(0f, 0f, 12f), 50f);
             return (jelly, bench);
@@ -46,25 +24,25 @@ namespace JellyMod.Tests
         public void SnaggedJellyOozesThroughTheBenchAndIsSolidAgainBeyondIt()
         {
             var (jelly, bench) = JellyHeadingForABench();
-            Rigidbody body = Body(jelly);
+            Rigidbody body = Host.Body(jelly);
 
-            Assert.True(RunUntil(() => jelly.Oozing, 3f));
+            Assert.True(Host.RunUntil(() => jelly.Oozing, 3f));
             // Stopped at the bench's face while its agent went on.
-            Assert.InRange(Core(jelly).bounds.max.z, 3.6f, 3.701f);
+            Assert.InRange(Host.Core(jelly).bounds.max.z, 3.6f, 3.701f);
             Assert.True(jelly.transform.position.z > 4.2f);
-            Assert.True(Core(jelly).isTrigger);
+            Assert.True(Host.Core(jelly).isTrigger);
             Assert.False(body.useGravity);
 
             float deepest = 0f;
-            Assert.True(RunUntil(() =>
+            Assert.True(Host.RunUntil(() =>
             {
-                deepest = Mathf.Max(deepest, Core(jelly).bounds.max.z);
+                deepest = Mathf.Max(deepest, Host.Core(jelly).bounds.max.z);
                 return !jelly.Oozing;
             }, 3f));
             Assert.True(deepest > 4.3f);
-            Assert.False(Core(jelly).isTrigger);
+            Assert.False(Host.Core(jelly).isTrigger);
             Assert.True(body.useGravity);
-            Assert.True(Core(jelly).bounds.min.z > bench.bounds.max.z);
+            Assert.True(Host.Core(jelly).bounds.min.z > bench.bounds.max.z);
             Assert.True(Host.Logged("ooze ended (clear"));
         }
 
@@ -72,20 +50,20 @@ namespace JellyMod.Tests
         public void OozeEndingInsideTheBenchPutsTheBodyOnItsPathAndWithOozeOffItHops()
         {
             var (jelly, bench) = JellyHeadingForABench();
-            Assert.True(RunUntil(() => Core(jelly).bounds.center.z > 3.9f, 4f));
+            Assert.True(Host.RunUntil(() => Host.Core(jelly).bounds.center.z > 3.9f, 4f));
             Assert.True(jelly.Oozing);
             jelly.GetComponent<Enemy>().stunTimer = 1f;
             Host.Run(0.1f);
             Assert.False(jelly.Oozing);
             Assert.True(Host.Logged("ooze ended inside something (state Stun); moved onto its path"));
-            Assert.False(Core(jelly).isTrigger);
-            Assert.False(Core(jelly).bounds.Intersects(bench.bounds));
+            Assert.False(Host.Core(jelly).isTrigger);
+            Assert.False(Host.Core(jelly).bounds.Intersects(bench.bounds));
 
             (jelly, bench) = JellyHeadingForABench();
             jelly.oozeEnabled = false;
-            Assert.True(RunUntil(() => Body(jelly).linearVelocity.y > 3f, 3f));
+            Assert.True(Host.RunUntil(() => Host.Body(jelly).linearVelocity.y > 3f, 3f));
             Assert.True(Host.Logged("stuck-hop"));
-            Assert.True(Core(jelly).bounds.max.z <= bench.bounds.min.z + 0.001f);
+            Assert.True(Host.Core(jelly).bounds.max.z <= bench.bounds.min.z + 0.001f);
             Assert.False(Host.Logged("oozing"));
         }
 
@@ -97,13 +75,13 @@ namespace JellyMod.Tests
             Host.Run(1.1f);
             EnemyDirector.instance.spawnIdlePauseTimer = 30f;
             // A ledge beyond the level's walkable floor, with a rail between it and the floor.
-            Box("Ledge", new Vector3(22f, -0.5f, 0f), new Vector3(4f, 1f, 6f));
-            Box("Rail", new Vector3(20.7f, 0.5f, 0f), new Vector3(0.2f, 1f, 6f));
-            Body(jelly).position = new Vector3(21.6f, 1f, 0f);
+            Host.Box("Ledge", new Vector3(22f, -0.5f, 0f), new Vector3(4f, 1f, 6f));
+            Host.Box("Rail", new Vector3(20.7f, 0.5f, 0f), new Vector3(0.2f, 1f, 6f));
+            Host.Body(jelly).position = new Vector3(21.6f, 1f, 0f);
 
             Host.Run(3.7f);
-            Assert.True(Body(jelly).position.x > 21f);
-            Assert.True(RunUntil(() => Body(jelly).position.x < 20.5f, 0.6f));
+            Assert.True(Host.Body(jelly).position.x > 21f);
+            Assert.True(Host.RunUntil(() => Host.Body(jelly).position.x < 20.5f, 0.6f));
             Assert.True(Host.Logged("off the walkable floor (") && Host.Logged("m away) for 4 s: moved back onto it."));
         }
 
@@ -114,18 +92,18 @@ namespace JellyMod.Tests
             JellyController jelly = Host.Spawn("Enemy - Jelly", Vector3.zero);
             Host.Run(1.1f);
             // A raised floor appears under it: the body stands 0.5 m deep in it.
-            BoxCollider step = Box("Step", new Vector3(0f, 0.25f, 0f), new Vector3(4f, 0.5f, 4f));
-            Assert.True(RunUntil(() => Core(jelly).bounds.min.y > 0.45f, 0.5f));
+            BoxCollider step = Host.Box("Step", new Vector3(0f, 0.25f, 0f), new Vector3(4f, 0.5f, 4f));
+            Assert.True(Host.RunUntil(() => Host.Core(jelly).bounds.min.y > 0.45f, 0.5f));
             Assert.True(Host.Logged("was 0.50 m into the floor (resting): lifted back onto it."));
 
             UnityEngine.Object.Destroy(step.gameObject);
             Host.Run(0.5f);
-            Vector3 spot = Body(jelly).position;
-            Body(jelly).position = spot + new Vector3(1.5f, -1.8f, 0f);
-            Assert.True(RunUntil(() => Body(jelly).position.y > 0f, 0.4f));
+            Vector3 spot = Host.Body(jelly).position;
+            Host.Body(jelly).position = spot + new Vector3(1.5f, -1.8f, 0f);
+            Assert.True(Host.RunUntil(() => Host.Body(jelly).position.y > 0f, 0.4f));
             Assert.True(Host.Logged("fell through the level (under the floor); put back at (0.00, 0.00, 0.00)"));
             Host.Run(0.2f);
-            Assert.True(Vector3.Distance(Body(jelly).position, spot) < 0.05f);
+            Assert.True(Vector3.Distance(Host.Body(jelly).position, spot) < 0.05f);
         }
 
         [Fact]
@@ -143,13 +121,13 @@ namespace JellyMod.Tests
                 ExtractionPoint pad = RoundDirector.instance.extractionPointList[0].GetComponent<ExtractionPoint>();
                 pad.currentState = ExtractionPoint.State.Active;
                 JellyController jelly = Host.Spawn("Enemy - Jelly", new Vector3(15f, 0f, 15f));
-                Assert.True(RunUntil(() => jelly.currentState == JellyController.State.Chase, 2f));
-                Vector3 from = Body(jelly).position;
+                Assert.True(Host.RunUntil(() => jelly.currentState == JellyController.State.Chase, 2f));
+                Vector3 from = Host.Body(jelly).position;
                 Host.Run(0.5f);
-                Assert.InRange(Vector3.Distance(Body(jelly).position, from) / 0.5f, 0.3f, 0.55f);
+                Assert.InRange(Vector3.Distance(Host.Body(jelly).position, from) / 0.5f, 0.3f, 0.55f);
                 // In range from the start, it only pounces once it is off the sticky part.
-                Assert.True(RunUntil(() => jelly.currentState == JellyController.State.Pounce, 3f));
-                Assert.InRange(15f - Body(jelly).position.z, 0.8f, 1.2f);
+                Assert.True(Host.RunUntil(() => jelly.currentState == JellyController.State.Pounce, 3f));
+                Assert.InRange(15f - Host.Body(jelly).position.z, 0.8f, 1.2f);
 
                 // Back on the pad's middle, walking to a noise: slow while the pad is on, full speed once it is off.
                 player.transform.position = new Vector3(-18f, 0f, -18f);
@@ -160,9 +138,9 @@ namespace JellyMod.Tests
                 for (int i = 0; i < 2; i++)
                 {
                     Host.Run(0.3f + 0.4f * i);
-                    from = Body(jelly).position;
+                    from = Host.Body(jelly).position;
                     Host.Run(0.5f);
-                    moved[i] = Vector3.Distance(Body(jelly).position, from) / 0.5f;
+                    moved[i] = Vector3.Distance(Host.Body(jelly).position, from) / 0.5f;
                     pad.currentState = ExtractionPoint.State.Idle;
                 }
                 Assert.InRange(moved[0], 0.4f, 0.55f);
@@ -184,14 +162,14 @@ namespace JellyMod.Tests
             RoundDirector.instance.extractionPointList[0].GetComponent<ExtractionPoint>().currentState = ExtractionPoint.State.Active;
             LevelGenerator.SpawnCart(new Vector3(15f, 0f, 2.4f));
             JellyController mini = Host.Spawn(JellyVariants.MiniPrefabName, new Vector3(15f, 0.2f, 2.4f));
-            Assert.True(RunUntil(() => mini.CurrentCartPhase == JellyController.CartPhase.Flee, 10f));
+            Assert.True(Host.RunUntil(() => mini.CurrentCartPhase == JellyController.CartPhase.Flee, 10f));
             Assert.True(Host.Logged("leaps out of the cart and flees!"));
 
             NavMeshAgent agent = mini.GetComponent<Enemy>().NavMeshAgent.Agent;
             Host.Run(1.2f);
             Assert.Equal(JellyController.CartPhase.Flee, mini.CurrentCartPhase);
             Assert.Equal(mini.chaseSpeed * Plugin.MiniCartEscapeSpeed.Value, agent.speed, 0.01f);
-            Vector3 offset = Body(mini).position - new Vector3(15f, 0f, 15f);
+            Vector3 offset = Host.Body(mini).position - new Vector3(15f, 0f, 15f);
             Assert.True(new Vector2(offset.x, offset.z).magnitude < 0.6f, offset.ToString());
         }
     }

@@ -16,12 +16,6 @@ namespace JellyMod.Tests
 
         private static Hashtable Props => PhotonNetwork.CurrentRoom.CustomProperties;
 
-        private static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += StandInEngine.FrameTime) StandInEngine.Frame();
-            return done();
-        }
-
         /// <summary>Runs the body with the two synced settings set to these values, restoring them after.</summary>
         private static void WithSettings(float windup, float mass, Action body)
         {
@@ -68,7 +62,7 @@ namespace JellyMod.Tests
             {
                 PhotonNetwork.HostRoom();
                 Host.Spawn("Enemy - Jelly", new Vector3(3f, 0f, 0f));
-                Assert.True(RunUntil(() => Props.Count == 2, 2.1f));
+                Assert.True(Host.RunUntil(() => Props.Count == 2, 2.1f));
                 foreach (var pair in Props) published[pair.Key] = pair.Value;
                 Assert.Equal(0.7f, published[Windup]);
                 Assert.Equal(3f, published[Mass]);
@@ -91,17 +85,17 @@ namespace JellyMod.Tests
             {
                 PhotonNetwork.HostRoom();
                 Host.Spawn("Enemy - Jelly", new Vector3(3f, 0f, 0f));
-                Assert.True(RunUntil(() => Props.Count == 2, 2.1f));
+                Assert.True(Host.RunUntil(() => Props.Count == 2, 2.1f));
                 object mass = Props[Mass];
                 Plugin.PounceWindupSeconds.Value = 5f;
                 Host.Run(1.8f);
                 Assert.Equal(0.4f, Props[Windup]);
-                Assert.True(RunUntil(() => (float)Props[Windup] == 1f, 0.3f));
+                Assert.True(Host.RunUntil(() => (float)Props[Windup] == 1f, 0.3f));
                 Assert.Same(mass, Props[Mass]);
 
                 object windup = Props[Windup];
                 Plugin.MiniMass.Value = 0.01f;
-                Assert.True(RunUntil(() => (float)Props[Mass] == 0.2f, 2.1f));
+                Assert.True(Host.RunUntil(() => (float)Props[Mass] == 0.2f, 2.1f));
                 Assert.Same(windup, Props[Windup]);
             });
         }
@@ -128,7 +122,7 @@ namespace JellyMod.Tests
             try
             {
                 JellyController jelly = Host.Spawn("Enemy - Jelly", new Vector3(3f, 0f, 0f));
-                Assert.True(RunUntil(() => jelly.AbsorbedCount == 2, 4f));
+                Assert.True(Host.RunUntil(() => jelly.AbsorbedCount == 2, 4f));
                 Assert.Same(jelly, JellyController.Holding[local.photonView.ViewID]);
                 Assert.Contains(local.steamID, EnemyDirector.instance.debugNoVision);
                 Assert.Equal(1.5f, HitJiggle(jelly), 3);
@@ -145,7 +139,7 @@ namespace JellyMod.Tests
                     StandInEngine.Frame();
                 }
                 Assert.Equal(2, jelly.AbsorbedCount);
-                Assert.True(RunUntil(() =>
+                Assert.True(Host.RunUntil(() =>
                 {
                     InputManager.Press(InputKey.Jump);
                     return jelly.AbsorbedCount == 1;

@@ -11,17 +11,12 @@ namespace JellyMod.Tests
     /// <summary>Job: swallowing players and escaping.</summary>
     public class SwallowTests
     {
-        private static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += StandInEngine.FrameTime) StandInEngine.Frame();
-            return done();
-        }
 
         /// <summary>Spawns a cube of that setup 3 m from the local player and runs until it has pounced on that many players.</summary>
         private static JellyController Pounce(string setup, int held = 1)
         {
             JellyController jelly = Host.Spawn(setup, new Vector3(3f, 0f, 0f));
-            Assert.True(RunUntil(() => jelly.AbsorbedCount == held, 4f));
+            Assert.True(Host.RunUntil(() => jelly.AbsorbedCount == held, 4f));
             return jelly;
         }
 
@@ -29,7 +24,7 @@ namespace JellyMod.Tests
         private static float MashOut(PlayerAvatar player)
         {
             float start = Time.time;
-            Assert.True(RunUntil(() =>
+            Assert.True(Host.RunUntil(() =>
             {
                 InputManager.Press(InputKey.Jump);
                 return !Held(player);
@@ -38,8 +33,6 @@ namespace JellyMod.Tests
         }
 
         private static bool Held(PlayerAvatar player) => JellyController.Holding.ContainsKey(player.photonView.ViewID);
-
-        private static Collider Core(JellyController jelly) => jelly.GetComponent<Enemy>().Rigidbody.GetComponentInChildren<BoxCollider>();
 
         private static int Pops() => UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
             .Count(s => s.clip != null && s.clip.name.StartsWith("JellyPop"));
@@ -53,9 +46,9 @@ namespace JellyMod.Tests
             Assert.Same(jelly, JellyController.Holding[player.photonView.ViewID]);
             Assert.True(player.tumble.isTumbling);
             Assert.Contains(player.steamID, EnemyDirector.instance.debugNoVision);
-            Assert.True(Physics.GetIgnoreCollision(Core(jelly), player.tumble.GetComponent<Collider>()));
+            Assert.True(Physics.GetIgnoreCollision(Host.Core(jelly), player.tumble.GetComponent<Collider>()));
             Host.Run(1.1f);
-            Assert.True(Vector3.Distance(player.tumble.rb.position, Core(jelly).bounds.center) < 0.6f);
+            Assert.True(Vector3.Distance(player.tumble.rb.position, Host.Core(jelly).bounds.center) < 0.6f);
             Assert.Equal(98, player.playerHealth.health);
 
             for (int f = 0; Held(player) && f < 600; f++)
@@ -66,7 +59,7 @@ namespace JellyMod.Tests
             Assert.True(Host.Logged("Jelly released Local: escaped."));
             Assert.Equal(0, jelly.AbsorbedCount);
             Assert.Empty(EnemyDirector.instance.debugNoVision);
-            Assert.False(Physics.GetIgnoreCollision(Core(jelly), player.tumble.GetComponent<Collider>()));
+            Assert.False(Physics.GetIgnoreCollision(Host.Core(jelly), player.tumble.GetComponent<Collider>()));
             Assert.Equal(1, Pops());
             Assert.True(player.tumble.rb.linearVelocity.magnitude > 2f);
         }
@@ -81,8 +74,8 @@ namespace JellyMod.Tests
             Host.Run(0.5f);
             Assert.True(Held(local) && Held(mate) && !Held(third));
             Assert.True(Host.Logged("knocked Third away"));
-            Assert.True(Physics.GetIgnoreCollision(Core(jelly), mate.tumble.GetComponent<Collider>()));
-            Assert.False(Physics.GetIgnoreCollision(Core(jelly), third.tumble.GetComponent<Collider>()));
+            Assert.True(Physics.GetIgnoreCollision(Host.Core(jelly), mate.tumble.GetComponent<Collider>()));
+            Assert.False(Physics.GetIgnoreCollision(Host.Core(jelly), third.tumble.GetComponent<Collider>()));
 
             // Held items take points: a big and a medium (12 of 16) leave room for one player only.
             local = Host.Level();
@@ -94,7 +87,7 @@ namespace JellyMod.Tests
                 big = LevelGenerator.SpawnValuable(ValuableVolume.Type.Big, new Vector3(0f, 0.5f, -5f));
                 LevelGenerator.SpawnValuable(ValuableVolume.Type.Medium, new Vector3(0.3f, 0.5f, -5f));
                 mate = LevelGenerator.AddPlayer("Mate", new Vector3(0f, 0f, 0.5f), false);
-                Assert.True(RunUntil(() => Host.Logged("knocked Mate away"), 5f));
+                Assert.True(Host.RunUntil(() => Host.Logged("knocked Mate away"), 5f));
             }
             finally
             {
@@ -103,12 +96,12 @@ namespace JellyMod.Tests
             Assert.True(Held(local) && !Held(mate));
             Assert.Equal(2, jelly.HeldItemCount);
             Host.Run(0.3f);
-            Assert.True(Vector3.Distance(mate.tumble.rb.position, Core(jelly).bounds.center) > 2f);
+            Assert.True(Vector3.Distance(mate.tumble.rb.position, Host.Core(jelly).bounds.center) > 2f);
             Assert.Equal(100, mate.playerHealth.health);
             Assert.True(Physics.GetIgnoreCollision(local.tumble.GetComponent<Collider>(), big.GetComponent<Collider>()));
             // It leaves the knocked player alone for a while, even standing next to it.
             mate.tumble.TumbleSet(false, false);
-            mate.transform.position = Core(jelly).bounds.center + Vector3.forward * 2f;
+            mate.transform.position = Host.Core(jelly).bounds.center + Vector3.forward * 2f;
             Host.Run(3f);
             Assert.Single(Host.Log, l => l.Contains("knocked Mate away"));
             Assert.NotEqual(JellyController.State.Chase, jelly.currentState);
@@ -154,12 +147,12 @@ namespace JellyMod.Tests
                 if (jelly.currentState != JellyController.State.Pounce && !Held(player))
                 {
                     player.tumble.TumbleSet(false, false);
-                    player.transform.position = Vector3.Scale(Core(jelly).bounds.center, new Vector3(1f, 0f, 1f)) + Vector3.right * 2f;
+                    player.transform.position = Vector3.Scale(Host.Core(jelly).bounds.center, new Vector3(1f, 0f, 1f)) + Vector3.right * 2f;
                 }
                 return Held(player);
             };
-            Assert.False(RunUntil(near, 2.8f));
-            Assert.True(RunUntil(near, 2f));
+            Assert.False(Host.RunUntil(near, 2.8f));
+            Assert.True(Host.RunUntil(near, 2f));
 
             player = Host.Level();
             player.physGrabber.grabStrength = 2.5f;
@@ -172,7 +165,7 @@ namespace JellyMod.Tests
         {
             PlayerAvatar local = Host.Level();
             JellyController jelly = Pounce("Enemy - Jelly");
-            Vector3 cube = Core(jelly).bounds.center;
+            Vector3 cube = Host.Core(jelly).bounds.center;
             PlayerAvatar mate = LevelGenerator.AddPlayer("Mate", cube + new Vector3(0f, -cube.y, 2.5f), false);
             Transform eye = mate.localCamera.transform;
             eye.rotation = Quaternion.LookRotation(cube - eye.position);
@@ -184,13 +177,13 @@ namespace JellyMod.Tests
             Plugin.RescueGrabHelps.Value = false;
             try
             {
-                Assert.False(RunUntil(() => !Held(local), 3f));
+                Assert.False(Host.RunUntil(() => !Held(local), 3f));
             }
             finally
             {
                 Plugin.RescueGrabHelps.Value = true;
             }
-            Assert.True(RunUntil(() => !Held(local), 3f));
+            Assert.True(Host.RunUntil(() => !Held(local), 3f));
             Assert.True(Host.Logged("Jelly released Local: escaped."));
         }
 
@@ -211,11 +204,11 @@ namespace JellyMod.Tests
             Assert.Equal(0.8f, voice.GetComponent<AudioSource>().volume, 3);
 
             GameObject pit = new GameObject("Pit");
-            pit.transform.position = Core(jelly).bounds.center;
+            pit.transform.position = Host.Core(jelly).bounds.center;
             pit.AddComponent<BoxCollider>().isTrigger = true;
             pit.AddComponent<HurtCollider>().deathPit = true;
             pit.GetComponent<HurtCollider>().enemyDamage = 1000;
-            Assert.True(RunUntil(() => jelly.AbsorbedCount == 0, 0.5f));
+            Assert.True(Host.RunUntil(() => jelly.AbsorbedCount == 0, 0.5f));
             Assert.True(Host.Logged("Jelly released Mate: Jelly died."));
             Assert.False(Held(local) || Held(mate));
             Assert.Empty(EnemyDirector.instance.debugNoVision);

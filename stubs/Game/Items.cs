@@ -24,13 +24,12 @@ public class PhysGrabObject : MonoBehaviour
     public Vector3 boundingBox = Vector3.one;
     public Vector3 grabDisplacementCurrent;
 
-    private float _massOverride, _massOverrideValue;
+    private float _massOverride;
     private float _dragOverride, _angularDragOverride;
     private float _zeroGravity;
     private float _grabDisabled;
     private int _grabForceZeroFrame = -1;
     internal float indestructible;
-    internal float breakEffectsOff;
 
     /// <summary>The middle of its colliders.</summary>
     public Vector3 centerPoint
@@ -58,7 +57,6 @@ public class PhysGrabObject : MonoBehaviour
 
     public void OverrideMass(float value, float time = 0.1f)
     {
-        _massOverrideValue = value;
         _massOverride = time;
         rb.mass = value;
     }
@@ -89,7 +87,8 @@ public class PhysGrabObject : MonoBehaviour
 
     public void OverrideIndestructible(float time = 0.1f) => indestructible = Mathf.Max(indestructible, time);
 
-    public void OverrideBreakEffects(float time = 0.1f) => breakEffectsOff = Mathf.Max(breakEffectsOff, time);
+    /// <summary>Break effects are off for a while; the stand-in level shows none.</summary>
+    public void OverrideBreakEffects(float time = 0.1f) { }
 
     public void OverrideGrabDisable(float time = 0.1f) => _grabDisabled = Mathf.Max(_grabDisabled, time);
 
@@ -121,7 +120,6 @@ public class PhysGrabObject : MonoBehaviour
         if (grabbed) grabbedTimer = 0.5f;
         else if (grabbedTimer > 0f) grabbedTimer -= dt;
         indestructible -= dt;
-        breakEffectsOff -= dt;
         _grabDisabled -= dt;
     }
 
@@ -153,18 +151,17 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public bool destroyDisable;
     public float breakSpeed = 12f;
 
-    private float _impactAudioDisabled;
     private float _enemyInvestigateDisabled;
     private Vector3 _lastVelocity;
 
-    public void OverrideImpactAudioDisable(float time) => _impactAudioDisabled = Mathf.Max(_impactAudioDisabled, time);
+    /// <summary>Impact sounds are off for a while; the stand-in plays none.</summary>
+    public void OverrideImpactAudioDisable(float time) { }
 
     public void OverrideEnemyInvestigateDisable(float time) => _enemyInvestigateDisabled = Mathf.Max(_enemyInvestigateDisabled, time);
 
     private void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
-        _impactAudioDisabled -= dt;
         _enemyInvestigateDisabled -= dt;
         Vector3 velocity = physGrabObject.rb.linearVelocity;
         float impact = (velocity - _lastVelocity).magnitude;

@@ -110,7 +110,7 @@ public class LevelGenerator : MonoBehaviour
         return go;
     }
 
-    private static PhysGrabObject Body(GameObject go, float mass, Collider collider, Vector3 size)
+    private static PhysGrabObject Body(GameObject go, float mass, Vector3 size)
     {
         Rigidbody rb = go.AddComponent<Rigidbody>();
         rb.mass = mass;
@@ -167,7 +167,7 @@ public class LevelGenerator : MonoBehaviour
         PlayerTumble tumble = tumbleGo.AddComponent<PlayerTumble>();
         BoxCollider tumbleBox = tumbleGo.AddComponent<BoxCollider>();
         tumbleBox.size = new Vector3(0.5f, 1f, 0.5f);
-        tumble.physGrabObject = Body(tumbleGo, 1f, tumbleBox, tumbleBox.size);
+        tumble.physGrabObject = Body(tumbleGo, 1f, tumbleBox.size);
         tumble.rb = tumble.physGrabObject.rb;
         tumble.playerAvatar = avatar;
         avatar.tumble = tumble;
@@ -178,7 +178,7 @@ public class LevelGenerator : MonoBehaviour
         headBall.radius = 0.25f;
         PlayerDeathHead head = headGo.AddComponent<PlayerDeathHead>();
         head.playerAvatar = avatar;
-        head.physGrabObject = Body(headGo, 0.5f, headBall, Vector3.one * 0.5f);
+        head.physGrabObject = Body(headGo, 0.5f, Vector3.one * 0.5f);
         head.physGrabObject.impactDetector.destroyDisable = true;
         avatar.playerDeathHead = head;
 
@@ -217,7 +217,7 @@ public class LevelGenerator : MonoBehaviour
         go.transform.position = position;
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = Vector3.one * side;
-        PhysGrabObject grab = Body(go, side * 4f, box, box.size);
+        PhysGrabObject grab = Body(go, side * 4f, box.size);
         ValuableObject valuable = go.AddComponent<ValuableObject>();
         valuable.volumeType = type;
         valuable.physGrabObject = grab;
@@ -234,7 +234,7 @@ public class LevelGenerator : MonoBehaviour
         go.transform.position = position;
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = Vector3.one * (volume == SemiFunc.itemVolume.medium ? 0.5f : volume == SemiFunc.itemVolume.small ? 0.25f : 0.8f);
-        PhysGrabObject grab = Body(go, 1f, box, box.size);
+        PhysGrabObject grab = Body(go, 1f, box.size);
         Item item = ScriptableObject.CreateInstance<Item>();
         item.name = name;
         item.itemType = type;
@@ -255,7 +255,7 @@ public class LevelGenerator : MonoBehaviour
         BoxCollider bottom = go.AddComponent<BoxCollider>();
         bottom.size = new Vector3(1.2f, 0.1f, 0.8f);
         bottom.center = new Vector3(0f, 0.05f, 0f);
-        PhysGrabObject grab = Body(go, 8f, bottom, new Vector3(1.2f, 0.7f, 0.8f));
+        PhysGrabObject grab = Body(go, 8f, new Vector3(1.2f, 0.7f, 0.8f));
         grab.rb.isKinematic = true;
         PhysGrabCart cart = go.AddComponent<PhysGrabCart>();
         GameObject bed = Part("In Cart", go.transform, new Vector3(0f, 0.4f, 0f));

@@ -27,8 +27,6 @@ public class PlayerAvatar : MonoBehaviour
     public PlayerVoiceChat voiceChat;
     public PlayerLocalCamera localCamera;
 
-    private float _fallDamageReset;
-
     public bool isTumbling => tumble != null && tumble.isTumbling;
 
     private void Awake()
@@ -36,7 +34,8 @@ public class PlayerAvatar : MonoBehaviour
         if (isLocal) instance = this;
     }
 
-    public void FallDamageResetSet(float time) => _fallDamageReset = Mathf.Max(_fallDamageReset, time);
+    /// <summary>Forgets the fall so far; the stand-in level deals no fall damage.</summary>
+    public void FallDamageResetSet(float time) { }
 
     /// <summary>A mashing player inside something shakes free a little.</summary>
     public void TumbleBreakFree()
@@ -76,7 +75,6 @@ public class PlayerAvatar : MonoBehaviour
 
     private void Update()
     {
-        if (_fallDamageReset > 0f) _fallDamageReset -= Time.deltaTime;
         if (tumble != null && tumble.isTumbling) transform.position = tumble.rb.position + Vector3.down * 0.5f;
     }
 }
@@ -135,7 +133,6 @@ public class PlayerTumble : MonoBehaviour
     public bool isTumbling;
 
     private float _overrideTime;
-    private float _enemyHurtOverride;
 
     public void TumbleSet(bool _isTumbling, bool _playerInput, bool _enemyHurt = false)
     {
@@ -154,12 +151,12 @@ public class PlayerTumble : MonoBehaviour
 
     public void TumbleTorque(Vector3 torque) => rb.AddTorque(torque, ForceMode.Impulse);
 
-    public void OverrideEnemyHurt(float time) => _enemyHurtOverride = Mathf.Max(_enemyHurtOverride, time);
+    /// <summary>The tumbling body can't hurt enemies for a while; in the stand-in a tumble hurts nobody.</summary>
+    public void OverrideEnemyHurt(float time) { }
 
     private void Update()
     {
         float dt = Time.deltaTime;
-        if (_enemyHurtOverride > 0f) _enemyHurtOverride -= dt;
         if (_overrideTime > 0f)
         {
             _overrideTime -= dt;

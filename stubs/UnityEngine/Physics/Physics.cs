@@ -71,7 +71,7 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            List<RaycastHit> hits = Cast(Collider.LiveShapes(layerMask, queryTriggerInteraction), origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            List<RaycastHit> hits = Cast(Collider.LiveShapes(), origin, direction, maxDistance, layerMask, queryTriggerInteraction);
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
@@ -84,7 +84,7 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            List<RaycastHit> hits = Cast(Collider.LiveShapes(layerMask, queryTriggerInteraction), origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            List<RaycastHit> hits = Cast(Collider.LiveShapes(), origin, direction, maxDistance, layerMask, queryTriggerInteraction);
             int count = System.Math.Min(hits.Count, results.Length);
             for (int i = 0; i < count; i++) results[i] = hits[i];
             return count;
@@ -98,7 +98,7 @@ namespace UnityEngine
             return Raycast(start, d, d.magnitude, layerMask, queryTriggerInteraction);
         }
 
-        /// <summary>All hits of the ray against the given shapes, nearest first. A shape the ray starts inside is not hit.</summary>
+        /// <summary>All hits of the ray against the given shapes that pass the query's filter, nearest first. A shape the ray starts inside is not hit.</summary>
         internal static List<RaycastHit> Cast(List<KeyValuePair<Collider, Bounds>> shapes, Vector3 origin, Vector3 direction,
             float maxDistance, int layerMask, QueryTriggerInteraction query)
         {
@@ -160,14 +160,7 @@ namespace UnityEngine
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            Vector3 ax = orientation * new Vector3(halfExtents.x, 0f, 0f);
-            Vector3 ay = orientation * new Vector3(0f, halfExtents.y, 0f);
-            Vector3 az = orientation * new Vector3(0f, 0f, halfExtents.z);
-            Vector3 extents = new Vector3(
-                Mathf.Abs(ax.x) + Mathf.Abs(ay.x) + Mathf.Abs(az.x),
-                Mathf.Abs(ax.y) + Mathf.Abs(ay.y) + Mathf.Abs(az.y),
-                Mathf.Abs(ax.z) + Mathf.Abs(ay.z) + Mathf.Abs(az.z));
-            Bounds query = new Bounds(center, extents * 2f);
+            Bounds query = new Bounds(Vector3.zero, halfExtents * 2f).Transformed(Matrix4x4.TRS(center, orientation, Vector3.one));
             return Overlap(b => b.Intersects(query), layerMask, queryTriggerInteraction).ToArray();
         }
 

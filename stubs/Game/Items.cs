@@ -397,6 +397,8 @@ public class RoomVolumeCheck : MonoBehaviour
     public bool inTruck;
     public bool inExtractionPoint;
 
+    private void OnEnable() => Update();
+
     private void Update()
     {
         RoomVolume[] rooms = FindObjectsByType<RoomVolume>(FindObjectsSortMode.None);

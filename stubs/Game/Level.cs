@@ -180,6 +180,7 @@ public class LevelGenerator : MonoBehaviour
         head.playerAvatar = avatar;
         head.physGrabObject = Body(headGo, 0.5f, Vector3.one * 0.5f);
         head.physGrabObject.impactDetector.destroyDisable = true;
+        headGo.AddComponent<RoomVolumeCheck>();
         avatar.playerDeathHead = head;
 
         if (local)
@@ -242,6 +243,7 @@ public class LevelGenerator : MonoBehaviour
         go.AddComponent<ItemAttributes>().item = item;
         if (type == SemiFunc.itemType.grenade) go.AddComponent<ItemGrenade>();
         if (type == SemiFunc.itemType.mine) go.AddComponent<ItemMine>();
+        go.AddComponent<RoomVolumeCheck>();
         go.SetActive(true);
         return grab;
     }

@@ -212,7 +212,7 @@ public class PlayerDeathHead : MonoBehaviour
     }
 }
 
-/// <summary>A player's grabber: a ray from its camera that grabs physics objects in range.</summary>
+/// <summary>A player's grabber: a ray from its camera that grabs physics objects in range; stronger with the player's strength upgrades.</summary>
 public class PhysGrabber : MonoBehaviour
 {
     /// <summary>The local player's grabber.</summary>
@@ -222,12 +222,13 @@ public class PhysGrabber : MonoBehaviour
     public bool isLocal;
     public LayerMask mask;
     public float grabRange = 4f;
-    public float forceMax = 4f;
+    public float forceMax = 6f;
     public float grabStrength = 1f;
     public bool grabbed;
     public PhysGrabObject grabbedPhysGrabObject;
 
     private float _grabDisabled;
+    private int _strengthUpgrades;
 
     private void Awake()
     {
@@ -238,6 +239,14 @@ public class PhysGrabber : MonoBehaviour
     private void Update()
     {
         if (_grabDisabled > 0f) _grabDisabled -= Time.deltaTime;
+        // 1 + 0.2 per upgrade StatsManager records for the player, set when that count changes, so a host may set it too.
+        int upgrades = 0;
+        if (StatsManager.instance != null && playerAvatar != null) StatsManager.instance.playerUpgradeStrength.TryGetValue(playerAvatar.steamID, out upgrades);
+        if (upgrades != _strengthUpgrades)
+        {
+            _strengthUpgrades = upgrades;
+            grabStrength = 1f + 0.2f * upgrades;
+        }
         if (grabbed && (grabbedPhysGrabObject == null || grabbedPhysGrabObject.GrabDisabled)) ReleaseObject(-1, 0.1f);
         if (isLocal) RayCheck(SemiFunc.InputDown(InputKey.Grab));
     }

@@ -208,6 +208,7 @@ namespace JellyMod.Tests
                 Assert.Same(jelly.GetComponent<Enemy>().Rigidbody.physGrabObject, GrabBeside(jelly).grabbedPhysGrabObject);
                 Assert.Equal(core, Host.Core(jelly).size.x);
                 Assert.True(Host.Logged("grab press: aimed at its body") && Host.Logged("ray hit the cube"));
+                Assert.True(Host.Logged("best possible 6.0, needed 21.0, counts as grabbed: False"));
             }
             finally
             {

@@ -57,6 +57,13 @@ namespace JellyMod.Tests
 
         internal static void Run(float seconds) => StandInEngine.Run(seconds);
 
+        /// <summary>A cart at the spot, standing 2 s first: the Jellies share a cart list they rebuild at most every 2 s.</summary>
+        internal static void Cart(Vector3 at)
+        {
+            LevelGenerator.SpawnCart(at);
+            Run(2f);
+        }
+
         /// <summary>Runs frames until done() holds or the time is up; true when it held.</summary>
         internal static bool RunUntil(Func<bool> done, float seconds)
         {

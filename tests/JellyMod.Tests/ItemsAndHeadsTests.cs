@@ -230,9 +230,9 @@ namespace JellyMod.Tests
         }
 
         /// <summary>Another player dies where the Jelly stands: their head drops inside its body.</summary>
-        private static PlayerDeathHead DeadHead()
+        private static PlayerDeathHead DeadHead(Vector3 at)
         {
-            PlayerAvatar bob = LevelGenerator.AddPlayer("Bob", At, false);
+            PlayerAvatar bob = LevelGenerator.AddPlayer("Bob", at, false);
             bob.playerHealth.Hurt(500, false, -1, false);
             Assert.True(bob.deadSet);
             return bob.playerDeathHead;
@@ -243,7 +243,7 @@ namespace JellyMod.Tests
         {
             JellyController jelly = Jelly(66, 1);
             Plugin.AbsorbHeads.Value = false;
-            PlayerDeathHead head = DeadHead();
+            PlayerDeathHead head = DeadHead(At);
             Host.Run(0.3f);
             Assert.False(JellyController.IsHeadHeld(head));
 
@@ -259,10 +259,22 @@ namespace JellyMod.Tests
         }
 
         [Fact]
+        public void HeadInTheExtractionRoomIsLeftThereWhileThePointIsOff()
+        {
+            JellyController jelly = Jelly(68, 1);
+            Vector3 room = new Vector3(12.5f, 0f, 12.5f);
+            EnemyOf(jelly).EnemyTeleported(room);
+            PlayerDeathHead head = DeadHead(room);
+            Host.Run(0.5f);
+            Assert.True(Host.Core(jelly).bounds.Contains(head.transform.position));
+            Assert.False(JellyController.IsHeadHeld(head));
+        }
+
+        [Fact]
         public void HeldHeadIsNotRevivedOnTheExtractionPadUntilTheExtractionKillsTheCube()
         {
             JellyController jelly = Jelly(67, 1);
-            PlayerDeathHead head = DeadHead();
+            PlayerDeathHead head = DeadHead(At);
             Host.Run(0.3f);
             Assert.True(JellyController.IsHeadHeld(head));
 

@@ -192,7 +192,7 @@ namespace JellyMod.Tests
             Plugin.MiniCartEscapeSpeed.Value = 3f;
             try
             {
-                LevelGenerator.SpawnCart(new Vector3(4f, 0f, 0f));
+                Host.Cart(new Vector3(4f, 0f, 0f));
                 JellyController mini = Host.Spawn(JellyVariants.MiniPrefabName, new Vector3(4f, 0f, 0f));
                 RunUntil(mini, JellyController.CartPhase.Calm, 3.5f);
                 Assert.Equal(4f, Host.Body(mini).mass);
@@ -235,7 +235,7 @@ namespace JellyMod.Tests
         {
             PlayerAvatar player = Host.Level();
             Random.InitState(9);
-            LevelGenerator.SpawnCart(new Vector3(0f, 0f, 2.5f));
+            Host.Cart(new Vector3(0f, 0f, 2.5f));
             JellyController mini = Host.Spawn(JellyVariants.MiniPrefabName, new Vector3(0f, 0f, 2.5f));
             RunUntil(mini, JellyController.CartPhase.Warn);
             Transform camera = player.localCamera.transform;
@@ -247,11 +247,29 @@ namespace JellyMod.Tests
 
             // Alone in a cart 15 m from the player, it leaves after 8 s, before any calm could run out.
             Host.Level();
-            LevelGenerator.SpawnCart(new Vector3(15f, 0f, 0f));
+            Host.Cart(new Vector3(15f, 0f, 0f));
             mini = Host.Spawn(JellyVariants.MiniPrefabName, new Vector3(15f, 0f, 0f));
             RunUntil(mini, JellyController.CartPhase.Calm, 3.5f);
             Assert.InRange(RunUntil(mini, JellyController.CartPhase.Flee), 7.9f, 8.4f);
             Assert.True(Host.Logged("left alone in the cart"));
+        }
+
+        [Fact]
+        public void MiniIsHeldByAPlayerWithTheStrengthUpgradesOfGrabUpgrades()
+        {
+            // [MiniJammy] GrabUpgrades is 2: a pull of 6 x 1.4 holds it, 6 x 1.2 doesn't.
+            foreach (int upgrades in new[] { 1, 2 })
+            {
+                PlayerAvatar player = Host.Level();
+                StatsManager.instance.playerUpgradeStrength[player.steamID] = upgrades;
+                JellyController mini = Host.Spawn(JellyVariants.MiniPrefabName, new Vector3(0f, 0f, 3f));
+                Host.Run(0.3f);
+                Transform camera = player.localCamera.transform;
+                camera.rotation = Quaternion.LookRotation(Host.Body(mini).worldCenterOfMass - camera.position);
+                player.physGrabber.RayCheck(true);
+                Host.Run(0.2f);
+                Assert.Equal(upgrades == 2, mini.currentState == JellyController.State.Stun);
+            }
         }
 
         [Fact]

@@ -160,7 +160,7 @@ namespace JellyMod.Tests
             // Left alone in a cart, it leaps away from the player and lands on the switched-on pad (middle (15, 0, 15)).
             Host.Level().transform.position = new Vector3(15f, 0f, -8.1f);
             RoundDirector.instance.extractionPointList[0].GetComponent<ExtractionPoint>().currentState = ExtractionPoint.State.Active;
-            LevelGenerator.SpawnCart(new Vector3(15f, 0f, 2.4f));
+            Host.Cart(new Vector3(15f, 0f, 2.4f));
             JellyController mini = Host.Spawn(JellyVariants.MiniPrefabName, new Vector3(15f, 0.2f, 2.4f));
             Assert.True(Host.RunUntil(() => mini.CurrentCartPhase == JellyController.CartPhase.Flee, 10f));
             Assert.True(Host.Logged("leaps out of the cart and flees!"));

@@ -155,9 +155,9 @@ namespace JellyMod.Tests
             Assert.True(Host.RunUntil(near, 2f));
 
             player = Host.Level();
-            player.physGrabber.grabStrength = 2.5f;
+            StatsManager.instance.playerUpgradeStrength[player.steamID] = 5;
             Pounce("Enemy - Jelly");
-            Assert.InRange(MashOut(player), 1.2f, 1.5f);
+            Assert.InRange(MashOut(player), 1.55f, 1.8f);
         }
 
         [Fact]

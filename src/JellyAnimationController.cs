@@ -325,7 +325,8 @@ namespace JellyMod
             // Changes under 1% are ignored so colliders aren't rewritten every frame.
             if (Mathf.Abs(target - _colliderScale) < 0.01f) return;   // don't thrash layout
             _colliderScale = target;
-            SetColliderScale(_colliderScale);
+            // During a grab reach the new core waits for EndGrabReach.
+            if (!_grabReachOn) SetColliderScale(_colliderScale);
         }
 
         /// <summary>The largest core scale: coreWidth as a fraction of the full body width.</summary>

@@ -30,6 +30,7 @@ public class JellyController : MonoBehaviour
     private class Passenger
     {
         public PlayerAvatar player;
+        public int viewId;
         public float damageTimer;
         public float overrideTimer;
         public float escape;
@@ -1492,9 +1493,8 @@ public class JellyController : MonoBehaviour
     {
         if (_anim != null && _anim.ContainsPoint(point, explosionInsideMargin))
             return true;
-        // A point outside the animated box, or with no box, still counts within absorbRadius of
-        // the hold point.
-        return Vector3.Distance(point, HoldPoint()) < absorbRadius;
+        // With no animated box, a point counts within absorbRadius of the hold point.
+        return _anim == null && Vector3.Distance(point, HoldPoint()) < absorbRadius;
     }
 
     /// <summary>Something tried to hurt Jelly from outside its body and was
@@ -1865,7 +1865,7 @@ public class JellyController : MonoBehaviour
         if (!SemiFunc.IsMasterClientOrSingleplayer() || player.tumble == null || IsAbsorbed(player) || InsideOtherCube(player))
             return;
         // The first damage tick comes one interval after the absorb.
-        _passengers.Add(new Passenger { player = player, damageTimer = damageInterval });
+        _passengers.Add(new Passenger { player = player, viewId = player.photonView.ViewID, damageTimer = damageInterval });
         player.tumble.TumbleSet(true, false, false);
         player.tumble.TumbleOverrideTime(1f);
         Plugin.Log?.LogDebug($"{Name} absorbed {player.playerName} ({_passengers.Count}/{maxAbsorbedPlayers} players, {PointsUsed + playerPoints}/{capacityPoints} points used).");
@@ -1896,9 +1896,10 @@ public class JellyController : MonoBehaviour
     {
         _passengers.Remove(passenger);
         PlayerAvatar player = passenger.player;
-        if (player == null || player.photonView == null) return;
-        Plugin.Log?.LogDebug(Name + " released " + player.playerName + ": " + reason + ".");
-        if (player.tumble != null && !player.deadSet)
+        // A player whose avatar is gone (they left) is still released by the ID they were absorbed with.
+        if (player != null)
+            Plugin.Log?.LogDebug(Name + " released " + player.playerName + ": " + reason + ".");
+        if (player != null && player.tumble != null && !player.deadSet)
         {
             player.tumble.TumbleOverrideTime(0.5f);
             if (push)
@@ -1911,7 +1912,7 @@ public class JellyController : MonoBehaviour
                 player.tumble.TumbleForce((away.normalized + Vector3.up * 0.5f) * releaseForce);
             }
         }
-        int viewId = player.photonView.ViewID;
+        int viewId = passenger.viewId;
         if (GameManager.Multiplayer())
         {
             _photonView.RPC(nameof(ReleaseRPC), RpcTarget.All, viewId);
@@ -1925,8 +1926,7 @@ public class JellyController : MonoBehaviour
         // Walks backwards because Release removes from the list.
         for (int i = _passengers.Count - 1; i >= 0; i--)
             Release(_passengers[i], reason, true);
-        // IDs still listed after the loop, such as players whose avatar is gone, are cleared by
-        // one broadcast.
+        // IDs still listed after the loop are cleared by one broadcast.
         if (_absorbedViewIds.Count > 0)
         {
             if (GameManager.Multiplayer())

@@ -161,8 +161,8 @@ namespace JellyMod
                 foreach (var o in All)
                 {
                     // o._mode is the mode picked last frame for jellies not yet updated this
-                    // frame. Plain jellies don't take up a full-rate slot.
-                    if (o == null || o == j || o._mode == MeldMode.Plain) continue;
+                    // frame. Plain jellies and those whose meld is off don't take up a full-rate slot.
+                    if (o == null || o == j || !o._ok || o._mode == MeldMode.Plain) continue;
                     if (o._camDist < j._camDist || (o._camDist == j._camDist && o.GetInstanceID() < j.GetInstanceID()))
                         rank++;
                 }
@@ -211,7 +211,7 @@ namespace JellyMod
 
         void OnEnable()
         {
-            if (_meldRenderer != null) _meldRenderer.enabled = true;
+            if (_meldRenderer != null && _ok) _meldRenderer.enabled = true;
             if (!All.Contains(this)) All.Add(this);
         }
 

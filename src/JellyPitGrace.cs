@@ -24,8 +24,14 @@ namespace JellyMod
             {
                 if (item == null || item.impactDetector == null) continue;
                 // The original flag is saved before it is overwritten, so OnDestroy can put it
-                // back.
-                g._entries.Add(new Entry { item = item, wasDestroyDisable = item.impactDetector.destroyDisable });
+                // back; an item still in an earlier grace is taken over with that grace's saved flag.
+                bool was = item.impactDetector.destroyDisable;
+                foreach (var earlier in FindObjectsByType<JellyPitGrace>(FindObjectsSortMode.None))
+                {
+                    Entry e = earlier == g ? null : earlier._entries.Find(x => x.item == item);
+                    if (e != null) { was = e.wasDestroyDisable; earlier._entries.Remove(e); }
+                }
+                g._entries.Add(new Entry { item = item, wasDestroyDisable = was });
                 item.impactDetector.destroyDisable = true;
             }
         }

@@ -90,6 +90,11 @@ namespace JellyMod.Tests
             Host.Run(0.3f);
             Assert.Equal(1, _jiggles);
             Assert.Equal(300, health.healthCurrent);
+            // Just outside the visible cube, though within absorbRadius of its centre.
+            ParticlePrefabExplosion.Spawn(Centre(health) + new Vector3(1.3f, 0f, 0f), 1f, 500);
+            Host.Run(0.3f);
+            Assert.Equal(2, _jiggles);
+            Assert.Equal(300, health.healthCurrent);
 
             HurtCollider pit = Collider(At, 6f, 30);
             pit.deathPit = true;

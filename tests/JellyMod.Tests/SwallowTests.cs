@@ -76,6 +76,12 @@ namespace JellyMod.Tests
             Assert.True(Host.Logged("knocked Third away"));
             Assert.True(Physics.GetIgnoreCollision(Host.Core(jelly), mate.tumble.GetComponent<Collider>()));
             Assert.False(Physics.GetIgnoreCollision(Host.Core(jelly), third.tumble.GetComponent<Collider>()));
+            // A player who leaves while inside is forgotten with their avatar.
+            int mateId = mate.photonView.ViewID;
+            UnityEngine.Object.Destroy(mate.gameObject);
+            Host.Run(0.1f);
+            Assert.False(JellyController.Holding.ContainsKey(mateId));
+            Assert.Equal(1, jelly.AbsorbedCount);
 
             // Held items take points: a big and a medium (12 of 16) leave room for one player only.
             local = Host.Level();

@@ -18,6 +18,7 @@ namespace JellyMod
             // Seconds is clamped to 0–30, and zero turns the grace off.
             if (items == null || items.Count == 0 || Seconds <= 0f) return;
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
+            var earlier = FindObjectsByType<JellyPitGrace>(FindObjectsSortMode.None);
             var g = new GameObject("Jelly Pit Grace").AddComponent<JellyPitGrace>();
             g._left = Seconds;
             foreach (var item in items)
@@ -26,10 +27,10 @@ namespace JellyMod
                 // The original flag is saved before it is overwritten, so OnDestroy can put it
                 // back; an item still in an earlier grace is taken over with that grace's saved flag.
                 bool was = item.impactDetector.destroyDisable;
-                foreach (var earlier in FindObjectsByType<JellyPitGrace>(FindObjectsSortMode.None))
+                foreach (var holder in earlier)
                 {
-                    Entry e = earlier == g ? null : earlier._entries.Find(x => x.item == item);
-                    if (e != null) { was = e.wasDestroyDisable; earlier._entries.Remove(e); }
+                    Entry e = holder._entries.Find(x => x.item == item);
+                    if (e != null) { was = e.wasDestroyDisable; holder._entries.Remove(e); }
                 }
                 g._entries.Add(new Entry { item = item, wasDestroyDisable = was });
                 item.impactDetector.destroyDisable = true;

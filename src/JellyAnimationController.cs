@@ -238,7 +238,7 @@ namespace JellyMod
 
             _noiseSeed = UnityEngine.Random.value * 100f;
             _ready = true;
-            SetUpMeld();   // hand the tentacle physics to the cube's own body
+            SetUpMeld();   // the dented mesh, see JellyMeld
         }
 
         void SetUpMeld()
@@ -287,7 +287,7 @@ namespace JellyMod
             _capsuleHeight = new float[_bodyColliders.Length];
 
             // the body's full width, measured flat around the rigidbody's position
-            var biped = enemy.Rigidbody.transform;
+            var body = enemy.Rigidbody.transform;
             float baseWidth = 0f;
             for (int i = 0; i < _bodyColliders.Length; i++)
             {
@@ -297,7 +297,7 @@ namespace JellyMod
                 else if (c is SphereCollider sph)  { _colliderRadius[i] = sph.radius; _colliderCenter[i] = sph.center; }
                 else if (c is BoxCollider box)     { _boxSize[i] = box.size;           _colliderCenter[i] = box.center; }
 
-                Vector3 offXZ = c.transform.position - biped.position;
+                Vector3 offXZ = c.transform.position - body.position;
                 offXZ.y = 0f;
                 Vector3 lossy = c.transform.lossyScale;
                 float extent;
@@ -352,7 +352,7 @@ namespace JellyMod
                 float nr = r * f;
                 // World down expressed in the collider's local axes. Adding (r − nr) along it
                 // lowers the centre by the radius lost, so the bottom stays where it was.
-                Vector3 up = c.transform.InverseTransformDirection(Vector3.down).normalized;
+                Vector3 down = c.transform.InverseTransformDirection(Vector3.down).normalized;
                 if (c is CapsuleCollider cap)
                 {
                     cap.radius = nr;
@@ -369,13 +369,13 @@ namespace JellyMod
                         // A lying capsule's length shrinks with f but stays at least its new
                         // diameter, which a capsule needs.
                         cap.height = Mathf.Max(_capsuleHeight[i] * f, 2f * nr);
-                        cap.center = _colliderCenter[i] + up * (r - nr);
+                        cap.center = _colliderCenter[i] + down * (r - nr);
                     }
                 }
                 else if (c is SphereCollider sph)
                 {
                     sph.radius = nr;
-                    sph.center = _colliderCenter[i] + up * (r - nr);
+                    sph.center = _colliderCenter[i] + down * (r - nr);
                 }
                 else if (c is BoxCollider box)
                 {
@@ -393,18 +393,18 @@ namespace JellyMod
         Vector3[] _cornerRest;
         Vector3[] _cornerOffset;   // the lag being simulated, in world space
         Vector3[] _cornerVel;
-        Vector3 _prevVelocity3;
+        Vector3 _cornerPrevVelocity;
 
         void FindWiggleChain()
         {
-            var mesh_renderer = GetComponentInChildren<SkinnedMeshRenderer>(true);
-            if (!mesh_renderer || !mesh_renderer.rootBone) return;
+            var meshRenderer = GetComponentInChildren<SkinnedMeshRenderer>(true);
+            if (!meshRenderer || !meshRenderer.rootBone) return;
 
             // spine: from the root bone, follow the first child that is neither a corner nor an end bone
-            var hops = new System.Collections.Generic.List<Transform>();
+            var spine = new System.Collections.Generic.List<Transform>();
             // Walks down the spine by taking the first child that is neither a Corner bone nor an
             // _end bone; the walk stops at a bone with no such child.
-            for (Transform t = mesh_renderer.rootBone; t != null;)
+            for (Transform t = meshRenderer.rootBone; t != null;)
             {
                 Transform next = null;
                 for (int i = 0; i < t.childCount; i++)
@@ -415,12 +415,12 @@ namespace JellyMod
                     break;
                 }
                 if (next == null) break;
-                hops.Add(next);
+                spine.Add(next);
                 t = next;
             }
             // corners: every Corner bone under the root, without the end bones
             var corners = new System.Collections.Generic.List<Transform>();
-            foreach (var tx in mesh_renderer.rootBone.GetComponentsInChildren<Transform>(true))
+            foreach (var tx in meshRenderer.rootBone.GetComponentsInChildren<Transform>(true))
             {
                 if (!tx.name.StartsWith("Corner")) continue;
                 if (tx.name.EndsWith("_end")) continue;
@@ -433,12 +433,12 @@ namespace JellyMod
             _cornerVel = new Vector3[_corners.Length];
             for (int i = 0; i < _corners.Length; i++) _cornerRest[i] = _corners[i].localPosition;
 
-            Plugin.Log?.LogDebug($"Jelly rig: {hops.Count} spine bones, {_corners.Length} corner bones.");
+            Plugin.Log?.LogDebug($"Jelly rig: {spine.Count} spine bones, {_corners.Length} corner bones.");
 
             // Corners are set up even when there are no spine bones; only the wiggle chain is
             // skipped.
-            if (hops.Count == 0) return;
-            _chain = hops.ToArray();
+            if (spine.Count == 0) return;
+            _chain = spine.ToArray();
             _chainRest = new Quaternion[_chain.Length];
             _chainRestScale = new Vector3[_chain.Length];
             _wiggle = new Vector2[_chain.Length];
@@ -515,13 +515,13 @@ namespace JellyMod
             var at = hopRoot != null ? hopRoot.position : transform.position;
             if ((at - eye).sqrMagnitude > range * range) return false;
             // the visual body's width as a fraction of the full collider width
-            float sols = Mathf.Clamp(Mathf.Min(_baseSizeWorld.x, _baseSizeWorld.z)
+            float reachScale = Mathf.Clamp(Mathf.Min(_baseSizeWorld.x, _baseSizeWorld.z)
                            / Mathf.Max(0.1f, _colliderBaseWidth), _colliderScale, 1f);
-            _lastReachScale = sols;
+            _lastReachScale = reachScale;
             // No growth worth doing: the visual is barely wider than the current core.
-            if (sols <= _colliderScale + 0.01f) return false;
+            if (reachScale <= _colliderScale + 0.01f) return false;
             _grabReachOn = true;
-            SetColliderScale(sols);
+            SetColliderScale(reachScale);
             // trigger colliders become solid for the reach; EndGrabReach restores them
             if (_grabTriggerWas == null || _grabTriggerWas.Length != _bodyColliders.Length)
                 _grabTriggerWas = new bool[_bodyColliders.Length];
@@ -572,7 +572,7 @@ namespace JellyMod
         {
             // Timing wrapper only; the work is in LateUpdateCore, which runs after physics and
             // animation have moved the body.
-            long _jt = JellyPerf.Start(); LateUpdateCore(); JellyPerf.Add(JellyPerf.Slot.Anim, _jt);
+            long t0 = JellyPerf.Start(); LateUpdateCore(); JellyPerf.Add(JellyPerf.Slot.Anim, t0);
         }
 
         void LateUpdateCore()
@@ -741,7 +741,7 @@ namespace JellyMod
 
         void Update()
         {
-            long _jt = JellyPerf.Start(); UpdateCore(); JellyPerf.Add(JellyPerf.Slot.Anim, _jt);
+            long t0 = JellyPerf.Start(); UpdateCore(); JellyPerf.Add(JellyPerf.Slot.Anim, t0);
         }
 
         void UpdateCore()
@@ -756,8 +756,8 @@ namespace JellyMod
 
             // Work in acceleration, so a constant-velocity glide leaves them alone:
             // they react to the CHANGE, which is what a cube jiggling does.
-            Vector3 accel = Vector3.ClampMagnitude((velocity - _prevVelocity3) / dt, 30f);
-            _prevVelocity3 = velocity;
+            Vector3 accel = Vector3.ClampMagnitude((velocity - _cornerPrevVelocity) / dt, 30f);
+            _cornerPrevVelocity = velocity;
 
             for (int i = 0; i < _corners.Length; i++)
             {
@@ -895,11 +895,11 @@ namespace JellyMod
 
         void UpdateFacing(float dt)
         {
-            var mesh_parent = hopRoot.parent;
+            var meshParent = hopRoot.parent;
 
             // forward follows the BODY, not the cube's own transform, so hopping
             // up and down can't feed back into facing.
-            var fwd = mesh_parent != null ? mesh_parent.forward : hopRoot.forward;
+            var fwd = meshParent != null ? meshParent.forward : hopRoot.forward;
             fwd.y = 0f;
             if (fwd.sqrMagnitude <= 0.01f) return;
 
@@ -912,12 +912,12 @@ namespace JellyMod
 
         void ApplyShape(float hopXZ, float hopY, float across, float along, float up, float height)
         {
-            var mesh_parent = hopRoot.parent;
+            var meshParent = hopRoot.parent;
 
             // UPRIGHT: the physics lean never shows on the mesh. It always stands
             // straight, facing along the body's direction.
             var rot = Quaternion.LookRotation(_facing, Vector3.up);
-            if (keepUpright && mesh_parent != null)
+            if (keepUpright && meshParent != null)
                 hopRoot.rotation = rot * _baseLocalRotation;
 
             // find which local axis points most upward - that one gets the hop
@@ -931,7 +931,7 @@ namespace JellyMod
                 : (Mathf.Abs(axUp.y)    > Mathf.Abs(axFront.y) ? 1 : 2);
 
             // the flat direction across the travel direction
-            var heading = Vector3.Cross(Vector3.up, _travelDir).normalized;
+            var side = Vector3.Cross(Vector3.up, _travelDir).normalized;
 
             var scale = Vector3.one;
             for (int i = 0; i < 3; i++)
@@ -940,7 +940,7 @@ namespace JellyMod
 
                 Vector3 flat = i == 0 ? axRight : (i == 1 ? axUp : axFront);
                 flat.y = 0f;
-                float rolled = flat.sqrMagnitude > 0.0001f ? Vector3.Dot(flat.normalized, heading) : 0f;
+                float rolled = flat.sqrMagnitude > 0.0001f ? Vector3.Dot(flat.normalized, side) : 0f;
                 // Squared dot with the cross-travel direction, 0..1. An axis lying across travel
                 // gets the `across` squeeze, one along travel gets `along`, and diagonal axes get
                 // a blend.
@@ -952,18 +952,18 @@ namespace JellyMod
 
             // pivot is the mesh's own pivot, NOT its bottom, so anchor by the bottom.
             Vector3 anchor;
-            if (keepUpright && mesh_parent != null)
-                anchor = mesh_parent.position + rot * Vector3.Scale(_baseLocalPosition, mesh_parent.lossyScale);
+            if (keepUpright && meshParent != null)
+                anchor = meshParent.position + rot * Vector3.Scale(_baseLocalPosition, meshParent.lossyScale);
             else
-                anchor = mesh_parent != null ? mesh_parent.TransformPoint(_baseLocalPosition)
+                anchor = meshParent != null ? meshParent.TransformPoint(_baseLocalPosition)
                                   : hopRoot.position;
 
             // lower the mesh as it squashes so the cube bottom stays flat on the floor
-            float madeShorter = hopY * up;
+            float heightScale = hopY * up;
             // The pivot sits _pivotAboveBottom above the mesh bottom, so scaling height by s moves
             // the bottom by that distance × (1 − s). For example, pivot 0.5 m up and s = 0.8 gives
             // −0.1 m, which keeps the bottom on the floor before the hop lift is added.
-            hopRoot.position = anchor + Vector3.up * (_pivotAboveBottom * (madeShorter - 1f) + height);
+            hopRoot.position = anchor + Vector3.up * (_pivotAboveBottom * (heightScale - 1f) + height);
         }
 
         // ------------------------------------------------------------ Squeeze
@@ -1055,15 +1055,15 @@ namespace JellyMod
                 ? enemy.Rigidbody.physGrabObject.centerPoint : hopRoot.position;
 
             // the floor straight below the body
-            float grounded = bodyCentre.y - baseHeight * 0.5f;
-            RaycastHit grounding;
-            if (Physics.Raycast(bodyCentre, Vector3.down, out grounding,
+            float floorY = bodyCentre.y - baseHeight * 0.5f;
+            RaycastHit floorHit;
+            if (Physics.Raycast(bodyCentre, Vector3.down, out floorHit,
                 baseHeight + 1f, _wallMask, QueryTriggerInteraction.Ignore))
-                grounded = grounding.point.y;
+                floorY = floorHit.point.y;
 
             // two measuring heights: the lowest wall that counts, and near the top
-            float low = grounded + Mathf.Clamp(squeezeMinWallHeight, 0.3f, baseHeight * 0.9f);
-            float high = grounded + Mathf.Min(baseHeight * 0.85f, 2f);
+            float low = floorY + Mathf.Clamp(squeezeMinWallHeight, 0.3f, baseHeight * 0.9f);
+            float high = floorY + Mathf.Min(baseHeight * 0.85f, 2f);
 
             // how far ahead the next wall is
             float wallAhead = squeezeLookAhead;
@@ -1090,7 +1090,7 @@ namespace JellyMod
 
                 // samples further ahead count less
                 float weight = at <= 0f ? 1f : Mathf.Lerp(1f, 0.6f, at / Mathf.Max(0.01f, squeezeLookAhead));
-                Vector3 foot = new Vector3(bodyCentre.x, grounded, bodyCentre.z) + dir * at;
+                Vector3 foot = new Vector3(bodyCentre.x, floorY, bodyCentre.z) + dir * at;
 
                 for (int h = 0; h < 2; h++)
                 {
@@ -1105,7 +1105,7 @@ namespace JellyMod
                     width = Mathf.Min(width, Mathf.Lerp(1f, fit, weight));
                 }
 
-                var roofProbe = new Vector3(foot.x, grounded + 0.5f, foot.z);
+                var roofProbe = new Vector3(foot.x, floorY + 0.5f, foot.z);
                 // The roof probe starts 0.5 m up, so 0.5 is added back before dividing by the body
                 // height. 1.6 means no ceiling worth reacting to.
                 float roof = Mathf.Clamp((0.5f + CastDistance(roofProbe, Vector3.up, baseHeight * 1.7f) - squeezeWallMargin) / baseHeight,

@@ -594,7 +594,7 @@ namespace JellyMod
             {
                 float el = RowElevations[row] * Mathf.Deg2Rad;
                 bool pole = row == Rows - 1;
-                float bootBed = 0f;
+                float poleRoom = 0f;
                 for (int s = 0; s < S; s++)
                 {
                     int idx = row * S + s;
@@ -606,7 +606,7 @@ namespace JellyMod
                     {
                         // The top row is one cap: every sector shares the room
                         // found straight up by the first one.
-                        ext2 = bootBed;
+                        ext2 = poleRoom;
                     }
                     else
                     {
@@ -628,7 +628,7 @@ namespace JellyMod
                         else if (!down && ProbeDir(probeOrigin + dir * cap, -dir, cap, false, out float dh2))
                             ext2 = Mathf.Max(0.15f, cap - dh2 - skin);
 
-                        if (pole) bootBed = ext2;
+                        if (pole) poleRoom = ext2;
 
                         // Where a surface leaves less room than the body needs, the body is pushed
                         // the opposite way horizontally, less for higher rows.
@@ -757,7 +757,7 @@ namespace JellyMod
 
             // Dents fade out while the jelly is oozing, or when most of its
             // vertices touch something; up to 25% contacted keeps them in full.
-            float boxed = (float)dentedCount / (float)n;
+            float boxed = (float)dentedCount / n;
             float allow = _controller != null && _controller.Oozing
                 ? 0f : Mathf.Clamp01(1f - (boxed - 0.25f) / 0.2f);
             // Moves at 4 per second, so a full fade takes 0.25 s.
@@ -769,8 +769,8 @@ namespace JellyMod
                 float want = _vTarget[i] * _dentFade;
                 // Dents press in at full stiffness and let go at 35% with their own critical
                 // damping. They release more slowly than they form, without overshoot.
-                float k_ = want > _vDent[i] ? dk : dk * 0.35f;
-                Spring(ref _vDent[i], ref _vDentVel[i], want, k_, want > _vDent[i] ? dc : 2f * Mathf.Sqrt(k_), dt);
+                float stiffness = want > _vDent[i] ? dk : dk * 0.35f;
+                Spring(ref _vDent[i], ref _vDentVel[i], want, stiffness, want > _vDent[i] ? dc : 2f * Mathf.Sqrt(stiffness), dt);
                 // A dent never pushes a vertex outward.
                 if (_vDent[i] < 0f) { _vDent[i] = 0f; _vDentVel[i] = 0f; }
             }

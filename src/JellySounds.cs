@@ -68,10 +68,10 @@ namespace JellyMod
             // Intensity, clamped to 0–1, scales volume from 0.6 up to 1, and hard hops multiply it
             // by 1.4. Example: a Jelly hop at intensity 0.5 is 0.15 × 0.8 = 0.12, or 0.168 if
             // hard.
-            _sound.Volume = variantVolume * Mathf.Lerp(MiniFalloff, 1f, Mathf.Clamp01(intensity)) * (hard ? 1.4f : 1f);
+            _sound.Volume = variantVolume * Mathf.Lerp(0.6f, 1f, Mathf.Clamp01(intensity)) * (hard ? 1.4f : 1f);
             _sound.VolumeRandom = _sound.Volume * 0.15f;
             // Hard hops multiply pitch by 0.9, so a hard Jammy hop plays at 0.81.
-            _sound.Pitch = variantPitch * (hard ? JammyPitch : 1f);
+            _sound.Pitch = variantPitch * (hard ? 0.9f : 1f);
             _sound.PitchRandom = 0.08f;
             _sound.FalloffMultiplier = variantFalloff;
             Vector3 at = anim.hopRoot != null ? anim.hopRoot.position : anim.transform.position;

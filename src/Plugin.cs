@@ -192,8 +192,7 @@ namespace JellyMod
 
                 if (_insideExplosionDepth > 0)
                 {
-                    JellyController boomed = __instance.GetComponent<JellyController>();
-                    if (boomed != null && boomed.explosionInsideKills)
+                    if (allowedJelly != null && allowedJelly.explosionInsideKills)
                     {
                         // Raises the hit to at least current health plus 1000 so one explosion
                         // inside the body always kills; at 300 health a 50 hit becomes 1300.
